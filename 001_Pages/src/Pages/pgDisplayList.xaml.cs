@@ -1,0 +1,494 @@
+using System;
+using System.Collections.ObjectModel;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Valmezo;
+using Valmezo.Helpers;
+using Valmezo.Models;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace D6500.Pages
+{
+    public partial class pgDisplayList : ContentPage
+    {
+        public static Display TargetDisplay;
+        public static bool MultipleDisplaySetOptionsMode;
+        private bool isClicked;
+        public static ObservableCollection<Display> DisplayList;
+        private bool isLoadingData;
+
+        public pgDisplayList()
+        {
+            InitializeComponent();
+            lstVw_DisplayList.ItemsSource = new ObservableCollection<Display>();
+        }
+
+        protected override void OnAppearing()
+        {
+            FindDisplays.ScanProgressUpdate += FindDisplays_ScanProgressUpdate;
+
+            Task.Run(() =>
+            {
+                SetBinding();
+                Device.BeginInvokeOnMainThread(async () =>
+                    {
+                        if (AD_HasBlankEntries())
+                        {    
+                            isLoadingData = true;
+                            await SearchTappedAsync();
+                            await App.Me.TH.LoadMissingInfoActiveDisplays();
+                            App.Me.TH.SaveDisplaysToDatabase();
+                            await App.Me.TH.RebuildDisplaysList();
+                            SetBinding();
+                            isLoadingData = false;
+                        }
+                        else
+                        {
+                            App.Me.TH.StartPollTimer();
+                        }
+                    }
+                    );
+            }
+        );
+        }
+
+        private bool AD_HasBlankEntries()
+        {
+            if (HAL.AllDisplays.Count <= 0)
+                return true;
+
+            foreach (Display D in HAL.AllDisplays)
+            {
+                if (string.IsNullOrEmpty(D.IP))
+                    return true;
+            }
+
+            return false;
+        }
+
+        protected override void OnDisappearing()
+        {
+            isClicked = false;
+            App.Me.TH.StopPollTimer();
+            CancelScan();
+            FindDisplays.ScanProgressUpdate -= FindDisplays_ScanProgressUpdate;
+            App.Me.TH.RebuildDisplaysList();
+            if (HAL.ActiveDisplays.Count <= 0)
+            {
+                Config.DisplayAlertMainPage("Warning", "No active displays found.  Display updates will fail.");
+            }
+
+        }
+
+
+        private void SetBinding()
+        {
+            Device.BeginInvokeOnMainThread(() =>
+                    lstVw_DisplayList.ItemsSource = HAL.AllDisplays);
+        }
+
+        protected override bool OnBackButtonPressed()
+        {
+            return App.Me.OnBackButtonPressed();
+        }
+
+        private async void Add_Tapped(object sender, EventArgs e)
+        {
+            BtnManuallyAddDisp.IsEnabled = false;
+            var di = await App.Me.TH.ManuallyAddDisplay();
+            if (di != null)
+            {
+                try
+                {
+                    Config.ShowLoadingDialog();
+                    if (!await TestConnectionAndPin(di))
+                    {
+                        BtnManuallyAddDisp.IsEnabled = true;
+                        return;
+                    }
+                }
+                finally
+                {
+                    Config.DismissLoadingDialog();
+                }
+
+                await App.Me.TH.AddorUpdateDisplay(di, true);
+                await App.Me.TH.LoadMissingInfoActiveDisplays();
+                App.Me.TH.SaveDisplaysToDatabase();
+                await App.Me.TH.RebuildDisplaysList();
+                SetBinding();
+            }
+            BtnManuallyAddDisp.IsEnabled = true;
+        }
+
+        private async Task<bool> TestConnectionAndPin(Display disp)
+        {
+            while (true)
+            {
+                if (!await disp.GetProdModelVersion(Display.MessagePriority.Standard)) // if we don't get a response
+                {
+                    await Config.DisplayAlertMainPage_Task("Test display connection", "Display did not respond", "Cancel");
+                    return false;
+                }
+
+                if (!disp.IsTargetDisp())
+                {
+                    await Config.DisplayAlertMainPage_Task("Test display connection", "Not a D6500 display",
+                        "Cancel");
+                    return false;
+                }
+
+                if (await disp.SetDevicePin(disp.Pin)) // if we are able to set the pin to the model
+                {
+                    break;
+                }
+
+                var stPin = await Config.DisplayPromptMainPageNumeric("Set Pin", "Display responded: incorrect pin or comm error. Please set the pin.",
+                    "SET", "CANCEL", "0-9999");
+                if (!string.IsNullOrEmpty(stPin))
+                {
+                    if (int.TryParse(stPin, out int pin))
+                    {
+                        disp.Pin = $"{pin:D4}";
+                    }
+                    else
+                    {
+                        return false;
+                    }
+                }
+                else
+                {
+                    return false;
+                }
+            }
+
+            return true;
+        }
+
+        private async void Search_Tapped(object sender, EventArgs e)
+        {
+            if (isLoadingData) return;
+            isLoadingData = true;
+            await SearchTappedAsync();
+            await App.Me.TH.LoadMissingInfoActiveDisplays();
+            App.Me.TH.SaveDisplaysToDatabase();
+            await App.Me.TH.RebuildDisplaysList();
+            SetBinding();
+            isLoadingData = false;
+        }
+
+        private async Task SearchTappedAsync()
+        {
+            try
+            {
+                SL_ScanProgress.IsVisible = true;
+                btn_CancelScan.Text = "Stop Scan";
+                pb_ProgressBar1.Progress = 0;
+                pb_ProgressBar2.Progress = 0;
+                App.Me.TH.StopPollTimer();
+                await FindDisplays.FindDisplaysUDP();
+            }
+            catch (OperationCanceledException exception)
+            {
+                Console.WriteLine(@"Scan cancelled: " + exception.Message);
+            }
+            catch (Exception e3)
+            {
+                Console.WriteLine(e3.Message + " *** " + e3.StackTrace);
+            }
+            finally
+            {
+                if (grdbtn_ScanTCP.IsEnabled)
+                {
+                    btn_CancelScan.Text = "Done";
+                    AutoDismissScan();
+                }
+            }
+        }
+
+        private void AutoDismissScan()
+        {
+            Task.Factory.StartNew(() =>
+            {
+                Thread.Sleep(5000);
+                if (!isLoadingData && grdbtn_ScanTCP.IsEnabled)
+                {
+                    Device.BeginInvokeOnMainThread(CancelScan);
+                    App.Me.TH.StartPollTimer();
+                }
+            });
+        }
+
+        private void btn_CancelScan_Clicked(object sender, EventArgs e)
+        {
+            CancelScan();
+            App.Me.TH.StartPollTimer();
+        }
+
+        private void CancelScan()
+        {
+            FindDisplays.CancelScan();
+            SL_ScanProgress.IsVisible = false;
+        }
+
+        private async void btn_ScanTCP_Clicked(object sender, EventArgs e)
+        {
+            if (!(sender is Grid gd)) return;
+            gd.IsEnabled = false;
+            App.Me.TH.StopPollTimer();
+            await btn_ScanTCP_Clicked_Async(sender, e);
+            await App.Me.TH.LoadMissingInfoActiveDisplays();
+            App.Me.TH.SaveDisplaysToDatabase();
+            await App.Me.TH.RebuildDisplaysList();
+            SetBinding();
+
+            gd.IsEnabled = true;
+        }
+
+        private async Task btn_ScanTCP_Clicked_Async(object sender, EventArgs e)
+        {
+            try
+            {
+                btn_CancelScan.Text = "Stop Scan";
+                await FindDisplays.FindDisplaysTCP();
+            }
+            catch (OperationCanceledException exception)
+            {
+                Console.WriteLine(@"Scan cancelled: " + exception.Message);
+            }
+            catch (Exception e3)
+            {
+                GenFunc.WriteConsoleMsg(e3.Message + " *** " + e3.StackTrace);
+            }
+            finally
+            {
+                btn_CancelScan.Text = "Done";
+                AutoDismissScan();
+            }
+        }
+
+        /// <summary>
+        /// Processes the progress updates and results of a search for display units.
+        /// Updates the UDP and TCP progress bars, and adds or updates a display found by the search.
+        /// </summary>
+        /// <param name="sender">The sending object.</param>
+        /// <param name="fde">The Find Displays Event Args.</param>
+        private async void FindDisplays_ScanProgressUpdate(object sender, FindDisplaysEventArgs fde)
+        {
+            switch (fde.Type)
+            {
+                case FindDisplayTypes.UDP:
+                {
+                    // Update the progress bar.
+                    Device.BeginInvokeOnMainThread(() =>
+                        pb_ProgressBar1.Progress = (double) fde.Percent
+                    );
+
+                    break;
+                }
+                case FindDisplayTypes.TCP:
+                    // update the second progress bar
+                    Device.BeginInvokeOnMainThread(() =>
+                            pb_ProgressBar2.Progress = (double) fde.Percent
+                    );
+                    break;
+                case FindDisplayTypes.Display:
+                    await App.Me.TH.AddorUpdateDisplay(fde.Disp);
+                    break;
+            }
+        }
+
+
+        private async void BtnDeleteDisplay_Click(object sender, EventArgs e)
+        {
+            // If the DisplayList is Empty, abort
+            if (TargetDisplay == null || isClicked) return;
+
+            // Hide Animated Frame
+            fmeMenuOpt.IsVisible = false;
+
+            lstVw_DisplayList.IsEnabled = true;
+
+            isClicked = true;
+            try
+            {
+                switch (MultipleDisplaySetOptionsMode)
+                {
+                    case false:
+                    {
+                        // Ask the user what they want to do.
+                        if (!await Config.Currentpage().DisplayAlert("Confirm", $"Delete display '{TargetDisplay.Name}' ({TargetDisplay.IP})?", "OK",
+                                "Cancel")) return;
+                        App.Me.TH.DeleteDisplay(TargetDisplay);
+                        App.Me.TH.SaveDisplaysToDatabase();
+                        break;
+                    }
+                    case true when
+                        !await Config.Currentpage().DisplayAlert("Confirm", "Delete all displays?", "YES", "NO"):
+                        return;
+                    case true:
+                        HAL.IsSelectedDisplayMode = false;
+                        App.Me.TH.DeleteAllDisplays();
+                        break;
+                }
+
+                await App.Me.TH.RebuildDisplaysList();
+                SetBinding();
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine(ex.Message + " *** " + ex.StackTrace);
+            }
+            finally
+            {
+                isClicked = false;
+            }
+        }
+
+        private async void BtnSingleDisplay_Click(object sender, EventArgs e)
+        {
+            // If the DisplayList is Empty, abort
+            if (TargetDisplay == null || isClicked) return;
+
+            // Hide Animated Frame
+            fmeMenuOpt.IsVisible = false;
+
+            lstVw_DisplayList.IsEnabled = true;
+
+            if (MultipleDisplaySetOptionsMode) return;
+
+            isClicked = true;
+            try
+            {
+                if (!TargetDisplay.Active)
+                {
+                    if (!await Config.DisplayAlertMainPage_Task("Select Error", "Display is not active. Enable it?",
+                            "Yes", "No")) return;
+                    await App.Me.TH.AddorUpdateDisplay(TargetDisplay, true);
+                    App.Me.TH.SaveDisplaysToDatabase();
+                }
+                HAL.IsSelectedDisplayMode = true;
+                HAL.Master_SetDisplay(TargetDisplay);
+                await HAL.SelectViewTab(await HAL.DetermineViewTab());
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine(ex.Message + " *** " + ex.StackTrace);
+            }
+            finally
+            {
+                isClicked = false;
+            }
+        }
+
+        private async void BtnSettings_Click(object sender, EventArgs e)
+        {
+            if (TargetDisplay == null || isClicked) return;
+
+            // Hide Animated Frame
+            fmeMenuOpt.IsVisible = false;
+
+            lstVw_DisplayList.IsEnabled = true;
+            isClicked = true;
+            try
+            {
+                Config.ShowLoadingDialog();
+                await DisplaySettings();
+                Config.DismissLoadingDialog();
+            }
+            catch (Exception e3)
+            {
+                Console.WriteLine(e3);
+            }
+            finally
+            {
+                isClicked = false;
+            }
+        }
+
+
+        private void BtnCancel_Click(object sender, EventArgs e)
+        {
+            fmeMenuOpt.IsVisible = false;
+            lstVw_DisplayList.IsEnabled = true;
+            isClicked = false;
+        }
+
+        private async Task DisplaySettings()
+        {
+            if (!await TargetDisplay.LoadMissingSettings(true))
+            {
+                Config.ShowToast($"Failed to read settings from {TargetDisplay.IP}");
+
+                if (MultipleDisplaySetOptionsMode)
+                {
+                    return;
+                }
+            }
+
+            if (!await TargetDisplay.GetTimerStatus(Display.MessagePriority.Standard))
+            {
+                Config.ShowToast($"Failed to read settings from {TargetDisplay.IP}");
+
+                if (MultipleDisplaySetOptionsMode)
+                {
+                    return;
+                }
+            }
+
+            if (!await TargetDisplay.GetChimeandReloadTimes(Display.MessagePriority.Standard))
+            {
+                Config.ShowToast($"Failed to read settings from {TargetDisplay.IP}");
+
+                if (MultipleDisplaySetOptionsMode)
+                {
+                    return;
+                }
+            }
+
+            //Navigate to settings
+            await Shell.Current.GoToAsync("settings0");
+        }
+
+        // Select Display From List - NOt used if in All Display Mode
+        private void lstVw_DisplayList_ItemSelected(object sender, SelectedItemChangedEventArgs e)
+        {
+            var lstVw = sender as ListView;
+            if (lstVw == null) return;
+            if (lstVw.SelectedItem == null) return;
+            var selDisp = lstVw.SelectedItem as Display;
+            if (selDisp == null) return;
+
+            lstVw.SelectedItem = null;
+
+            // Reset the display list
+            DisplayList.Clear();
+            DisplayList.Add(selDisp);
+            TargetDisplay = DisplayList[0];
+            MultipleDisplaySetOptionsMode = false;
+
+            lstVw_DisplayList.IsEnabled = false;
+            fmeMenuOpt.IsVisible = true;
+            btnSDM.IsVisible = true;
+        }
+
+        private void AllDisplay_Click(object sender, EventArgs e)
+        {
+            DisplayList = App.Me.TH.GetActiveDisplaysUnfiltered();
+            if (DisplayList.Count < 1)
+            {
+                Config.ShowToast("At least one display must be active");
+                return;
+            }
+
+            TargetDisplay = DisplayList[0];
+            MultipleDisplaySetOptionsMode = true;
+            lstVw_DisplayList.IsEnabled = false;
+            fmeMenuOpt.IsVisible = true;
+            btnSDM.IsVisible = false;
+        }
+    }
+}

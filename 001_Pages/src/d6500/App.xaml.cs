@@ -1,0 +1,13 @@
+using Xamarin.Forms;
+
+namespace D6500;
+
+public partial class App : Application
+{
+	public App()
+	{
+		InitializeComponent();
+
+		MainPage = new AppShell();
+	}
+}
