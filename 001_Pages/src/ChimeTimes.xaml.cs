@@ -151,7 +151,7 @@ namespace D6500.Pages.ChimeSettingNav
 
             if (!TimeSpan.TryParse(ret, System.Globalization.CultureInfo.CurrentCulture, out TimeSpan TS))
             {
-                _ = Config.DisplayAlertMainPage("Set Clock Time", $"Invalid format for '{ret}'");
+                Config.DisplayAlertMainPage("Set Clock Time", $"Invalid format for '{ret}'");
                 return null;
             }
 

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Timers;
-using Xamarin.CommunityToolkit.UI.Views;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Valmezo;
@@ -20,7 +19,6 @@ using static Valmezo.Enumeration.Enumerations;
 using static Valmezo.GenFunc;
 using static D6500.App;
 using System.Threading.Tasks;
-using Valmezo.Messaging;
 using Valmezo.Services;
 
 namespace D6500
@@ -502,7 +500,7 @@ namespace D6500
             MD.UpdateDisplayedOptions();
             return true;
         }
-        public async Task AddorUpdateDisplay(Display newDisp, bool? IsActive, int? iPin)
+        public async Task AddorUpdateDisplay(Display newDisp, bool? IsActive = null, int? iPin = null)
         {
             if (newDisp == null) return;
             if (string.IsNullOrEmpty(newDisp.MAC) && string.IsNullOrEmpty(newDisp.IP)) return;
@@ -715,7 +713,7 @@ namespace D6500
                 allTasks.Add(SetButtonEvent(disp, t, Button));
             await Config.BoolTaskWhenAll_Safe(allTasks);
         }
-        public static async Task SetTimer1_ActiveDisplays(TimeSpan? newTime)
+        public static async Task SetTimer1_ActiveDisplays(TimeSpan? newTime = null)
         {
             var MD = MasterDisplay;
             var MasterTmr1Obj = MD.TimerList[0];
@@ -734,7 +732,7 @@ namespace D6500
             Last_TimeIdx++;
             await Config.BoolTaskWhenAll_Safe(allTasks);
         }
-        public static async Task SetTimer2_ActiveDisplays(TimeSpan? newTime)
+        public static async Task SetTimer2_ActiveDisplays(TimeSpan? newTime = null)
         {
             TimerObj MasterTmr2Obj = MasterDisplay.TimerList[1];
             App.Me.TH.BlockRefreshTimer();
@@ -770,7 +768,7 @@ namespace D6500
                 case TmrMode.Clock:
                     return ProductMode.clock;
                 case TmrMode.Timer:
-                    if (MD.OptionBits.Timer_TimeFmt == TimeFormat.Interval 
+                    if (MD.OptionBits.Timer_TimeFmt == Display.TimeFormat.Interval 
                         && MD.OptionBits.Timer_IntervalUnit == IntervalUnit.Day)
                         return ProductMode.day;
                     return ProductMode.timer;

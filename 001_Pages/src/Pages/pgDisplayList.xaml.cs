@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Valmezo;
+using Valmezo.CustomControls;
 using Valmezo.Helpers;
 using Valmezo.Models;
 using Xamarin.Forms;
@@ -17,13 +18,318 @@ namespace D6500.Pages
         public static Display TargetDisplay;
         public static bool MultipleDisplaySetOptionsMode;
         private bool isClicked;
-        public static ObservableCollection<Display> DisplayList;
+        public static ObservableCollection<Display> DisplayList = new ObservableCollection<Display>();
         private bool isLoadingData;
+
+        Button BtnManuallyAddDisp;
+
+        ListView lstVw_DisplayList;
+
+        Grid SL_ScanProgress;
+
+        ProgressBar pb_ProgressBar1;
+
+        Grid grdbtn_ScanTCP;
+
+        ProgressBar pb_ProgressBar2;
+
+        Button btn_CancelScan;
+
+        Frame fmeMenuOpt;
+
+        Button btnSDM;
 
         public pgDisplayList()
         {
             InitializeComponent();
             lstVw_DisplayList.ItemsSource = new ObservableCollection<Display>();
+        }
+
+        private static T AppResource<T>(string key)
+        {
+            return (T)Application.Current.Resources[key];
+        }
+
+        private void InitializeComponent()
+        {
+            Style lineEntries = new Style(typeof(Label));
+            lineEntries.Setters.Add(new Setter { Property = Label.FontSizeProperty, Value = Device.GetNamedSize(NamedSize.Medium, typeof(Label)) });
+            lineEntries.Setters.Add(new Setter { Property = Label.FontAttributesProperty, Value = FontAttributes.Bold });
+
+            Resources = new ResourceDictionary();
+            Resources.Add("LineEntries", lineEntries);
+
+            Xamarin.Forms.PlatformConfiguration.iOSSpecific.Page.SetUseSafeArea(this, true);
+
+            Color accentDark = AppResource<Color>("accent_dark");
+            Color accentLight = AppResource<Color>("accent_light");
+            Color neutral200 = AppResource<Color>("neutral_200");
+            Color redDelete = AppResource<Color>("RedDelete_ClearAll");
+            Color greenDark = AppResource<Color>("green_dark");
+
+            //Top buttons
+            BtnManuallyAddDisp = new Button { Style = AppResource<Style>("StyleBtnPlusSmall") };
+            BtnManuallyAddDisp.Clicked += Add_Tapped;
+
+            Button btnSearch = new Button
+            {
+                HorizontalOptions = LayoutOptions.EndAndExpand,
+                Style = AppResource<Style>("StyleBtnSearchSmall")
+            };
+            btnSearch.Clicked += Search_Tapped;
+
+            StackLayout topBar = new StackLayout
+            {
+                Orientation = StackOrientation.Horizontal,
+                Margin = new Thickness(5, 5, 5, 1),
+                HeightRequest = 42
+            };
+            topBar.Children.Add(BtnManuallyAddDisp);
+            topBar.Children.Add(btnSearch);
+            Grid.SetRow(topBar, 0);
+
+            //Display list
+            Label lblName = new Label { Text = "NAME", Style = lineEntries };
+            lblName.SetAppThemeColor(Label.TextColorProperty, accentLight, accentDark);
+            Grid.SetColumn(lblName, 0);
+
+            Label lblIP = new Label { Text = "IP", Style = lineEntries };
+            lblIP.SetAppThemeColor(Label.TextColorProperty, accentLight, accentDark);
+            Grid.SetColumn(lblIP, 1);
+
+            Grid listHeader = new Grid { Padding = new Thickness(3, 2) };
+            listHeader.SetAppThemeColor(VisualElement.BackgroundColorProperty, accentDark, neutral200);
+            listHeader.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(3, GridUnitType.Star) });
+            listHeader.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(2, GridUnitType.Star) });
+            listHeader.Children.Add(lblName);
+            listHeader.Children.Add(lblIP);
+
+            lstVw_DisplayList = new ListView
+            {
+                HasUnevenRows = true,
+                HorizontalOptions = LayoutOptions.Fill,
+                SeparatorVisibility = SeparatorVisibility.None,
+                VerticalOptions = LayoutOptions.FillAndExpand,
+                Header = listHeader,
+                ItemTemplate = new DataTemplate(LoadDataTemplate)
+            };
+            lstVw_DisplayList.SetAppThemeColor(VisualElement.BackgroundColorProperty, accentLight, accentDark);
+            lstVw_DisplayList.ItemSelected += lstVw_DisplayList_ItemSelected;
+
+            Button btnAllDisplays = new Button
+            {
+                BackgroundColor = redDelete,
+                Text = "ALL DISPLAYS",
+                TextColor = accentLight
+            };
+            btnAllDisplays.Clicked += AllDisplay_Click;
+
+            StackLayout listStack = new StackLayout { Spacing = 0 };
+            listStack.Children.Add(lstVw_DisplayList);
+            listStack.Children.Add(btnAllDisplays);
+
+            Frame listFrame = new Frame
+            {
+                Padding = new Thickness(1),
+                HasShadow = false,
+                Content = listStack
+            };
+            listFrame.SetAppThemeColor(VisualElement.BackgroundColorProperty, accentDark, neutral200);
+            Grid.SetRow(listFrame, 1);
+
+            //Scan progress
+            SL_ScanProgress = new Grid
+            {
+                IsVisible = false,
+                ColumnDefinitions =
+                {
+                    new ColumnDefinition { Width = 40 },
+                    new ColumnDefinition { Width = 10 },
+                    new ColumnDefinition { Width = GridLength.Star },
+                    new ColumnDefinition { Width = 10 },
+                    new ColumnDefinition { Width = 100 }
+                },
+                RowDefinitions =
+                {
+                    new RowDefinition { Height = 25 },
+                    new RowDefinition { Height = 25 }
+                }
+            };
+            SL_ScanProgress.SetAppThemeColor(VisualElement.BackgroundColorProperty, accentLight, AppResource<Color>("neutral_600"));
+            Grid.SetRow(SL_ScanProgress, 0);
+
+            Label lblUDP = new Label
+            {
+                BackgroundColor = greenDark,
+                HorizontalTextAlignment = TextAlignment.Center,
+                Text = "UDP",
+                TextColor = accentLight,
+                VerticalTextAlignment = TextAlignment.Center
+            };
+            Grid.SetColumn(lblUDP, 0);
+            Grid.SetRow(lblUDP, 0);
+            SL_ScanProgress.Children.Add(lblUDP);
+
+            pb_ProgressBar1 = new ProgressBar
+            {
+                ProgressColor = greenDark,
+                VerticalOptions = LayoutOptions.Center
+            };
+            Grid.SetColumn(pb_ProgressBar1, 2);
+            Grid.SetRow(pb_ProgressBar1, 0);
+            SL_ScanProgress.Children.Add(pb_ProgressBar1);
+
+            grdbtn_ScanTCP = new Grid { BackgroundColor = redDelete };
+            Grid.SetColumn(grdbtn_ScanTCP, 0);
+            Grid.SetRow(grdbtn_ScanTCP, 1);
+            TapGestureRecognizer scanTap = new TapGestureRecognizer();
+            scanTap.Tapped += btn_ScanTCP_Clicked;
+            grdbtn_ScanTCP.GestureRecognizers.Add(scanTap);
+
+            Label lblTCP = new Label
+            {
+                HorizontalTextAlignment = TextAlignment.Center,
+                Text = "TCP",
+                TextColor = accentLight,
+                VerticalTextAlignment = TextAlignment.Center
+            };
+            grdbtn_ScanTCP.Children.Add(lblTCP);
+            SL_ScanProgress.Children.Add(grdbtn_ScanTCP);
+
+            pb_ProgressBar2 = new ProgressBar
+            {
+                Progress = 0,
+                ProgressColor = greenDark,
+                VerticalOptions = LayoutOptions.Center
+            };
+            Grid.SetColumn(pb_ProgressBar2, 2);
+            Grid.SetRow(pb_ProgressBar2, 1);
+            SL_ScanProgress.Children.Add(pb_ProgressBar2);
+
+            btn_CancelScan = new Button
+            {
+                BackgroundColor = AppResource<Color>("neutral_100"),
+                Text = "Stop Scan",
+                TextColor = accentDark,
+                VerticalOptions = LayoutOptions.FillAndExpand
+            };
+            btn_CancelScan.Clicked += btn_CancelScan_Clicked;
+            Grid.SetColumn(btn_CancelScan, 4);
+            Grid.SetRow(btn_CancelScan, 0);
+            Grid.SetRowSpan(btn_CancelScan, 2);
+            SL_ScanProgress.Children.Add(btn_CancelScan);
+
+            //Menu options
+            btnSDM = new Button
+            {
+                BackgroundColor = AppResource<Color>("orange_light"),
+                Text = "SINGLE DISPLAY MODE",
+                TextColor = accentLight
+            };
+            btnSDM.Clicked += BtnSingleDisplay_Click;
+
+            Button btnSettings = new Button
+            {
+                BackgroundColor = AppResource<Color>("blue_light"),
+                Text = "SETTINGS",
+                TextColor = accentLight
+            };
+            btnSettings.Clicked += BtnSettings_Click;
+
+            Button btnDelete = new Button
+            {
+                BackgroundColor = redDelete,
+                Text = "DELETE",
+                TextColor = accentLight
+            };
+            btnDelete.Clicked += BtnDeleteDisplay_Click;
+
+            Button btnCancel = new Button
+            {
+                BackgroundColor = AppResource<Color>("gray_light"),
+                Text = "CANCEL",
+                TextColor = accentLight
+            };
+            btnCancel.Clicked += BtnCancel_Click;
+
+            StackLayout menuStack = new StackLayout { Spacing = 3 };
+            menuStack.Children.Add(btnSDM);
+            menuStack.Children.Add(btnSettings);
+            menuStack.Children.Add(btnDelete);
+            menuStack.Children.Add(btnCancel);
+
+            fmeMenuOpt = new Frame
+            {
+                HorizontalOptions = LayoutOptions.Center,
+                IsVisible = false,
+                Padding = new Thickness(3),
+                VerticalOptions = LayoutOptions.Center,
+                WidthRequest = 200,
+                Content = menuStack
+            };
+            fmeMenuOpt.SetAppThemeColor(VisualElement.BackgroundColorProperty, accentDark, accentLight);
+            Grid.SetRow(fmeMenuOpt, 0);
+            Grid.SetRowSpan(fmeMenuOpt, 2);
+
+            //Page layout
+            Grid contentGrid = new Grid
+            {
+                Padding = new Thickness(2),
+                RowSpacing = 5,
+                RowDefinitions =
+                {
+                    new RowDefinition { Height = 48 },
+                    new RowDefinition { Height = GridLength.Star }
+                }
+            };
+            contentGrid.Children.Add(topBar);
+            contentGrid.Children.Add(listFrame);
+            contentGrid.Children.Add(SL_ScanProgress);
+            contentGrid.Children.Add(fmeMenuOpt);
+
+            Grid bodyGrid = new Grid();
+            Grid.SetRow(bodyGrid, 1);
+            bodyGrid.Children.Add(contentGrid);
+
+            MenuHeaderBar headerBar = new MenuHeaderBar();
+            Grid.SetRow(headerBar, 0);
+
+            Grid pageGrid = new Grid
+            {
+                RowDefinitions =
+                {
+                    new RowDefinition { Height = GridLength.Auto },
+                    new RowDefinition { Height = GridLength.Star }
+                }
+            };
+            pageGrid.Children.Add(headerBar);
+            pageGrid.Children.Add(bodyGrid);
+
+            Content = pageGrid;
+        }
+
+        private object LoadDataTemplate()
+        {
+            Style lineEntries = (Style)Resources["LineEntries"];
+
+            Label lblName = new Label { HorizontalOptions = LayoutOptions.StartAndExpand, Style = lineEntries };
+            lblName.SetBinding(Label.TextProperty, "Name");
+            lblName.SetBinding(Label.TextColorProperty, "EntryColor");
+            Grid.SetColumn(lblName, 0);
+
+            Label lblIP = new Label { HorizontalOptions = LayoutOptions.StartAndExpand, Style = lineEntries };
+            lblIP.SetBinding(Label.TextProperty, "IP");
+            lblIP.SetBinding(Label.TextColorProperty, "EntryColor");
+            Grid.SetColumn(lblIP, 1);
+
+            Grid row = new Grid { Padding = new Thickness(3, 8) };
+            row.SetAppThemeColor(VisualElement.BackgroundColorProperty, AppResource<Color>("accent_light"), AppResource<Color>("accent_dark"));
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(3, GridUnitType.Star) });
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(2, GridUnitType.Star) });
+            row.Children.Add(lblName);
+            row.Children.Add(lblIP);
+
+            return new ViewCell { View = row };
         }
 
         protected override void OnAppearing()

@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Valmezo;
-using Valmezo.Chart;
 using Valmezo.Helpers;
 using Valmezo.Models;
 using Valmezo.Services;
-using Valmezo.ViewModels;
 using Xamarin.Forms;
 
 using System.Text.RegularExpressions;
@@ -82,16 +80,16 @@ namespace D6500.Pages
 
                 if (!pgDisplayList.MultipleDisplaySetOptionsMode)
 			    {
-				    await App.Me.TH.AddorUpdateDisplay(_TargetDisplay, Active: objSwitch.IsToggled);
+				    await App.Me.TH.AddorUpdateDisplay(_TargetDisplay, IsActive: objSwitch.IsToggled);
 				    return;
 			    }
 
 			    if (!await Config.DisplayAlertMainPage_Task("Alerts", "Do you want to set all displays to " + (objSwitch.IsToggled ? "Active" : "Inactive") + "?", "Yes", "No")) { return; }
 
-			    List<Display> _displayList = App.Me.TH.GetAllDisplays();
+			    var _displayList = App.Me.TH.GetAllDisplays();
 			    foreach (Display yDisplay in _displayList)
 			    {
-				    await App.Me.TH.AddorUpdateDisplay(yDisplay, Active: objSwitch.IsToggled);
+				    await App.Me.TH.AddorUpdateDisplay(yDisplay, IsActive: objSwitch.IsToggled);
 			    }
 			    //Save all displays to database
 			    App.Me.TH.SaveDisplaysToDatabase();
@@ -184,7 +182,7 @@ namespace D6500.Pages
             }
             else
             {
-                var result = await Config.DisplayAlertMainPage_Task(
+                await Config.DisplayAlertMainPage_Task(
                         "Error", "Cannot set same display name on multiple displays", "OK");
                 return;
             }

@@ -462,6 +462,8 @@ namespace Valmezo.Models
             }
         }
 
+        public const string TS_DefaultText = "--:--:--";
+
         private string _T1TimeText;
         [Ignore]
         public string T1TimeText
@@ -1520,7 +1522,7 @@ namespace Valmezo.Models
             return true;
         }
 
-        public async Task<bool> GetProdModelVersion(MessagePriority pri)
+        public async Task<bool> GetProdModelVersion(MessagePriority pri = MessagePriority.Standard)
         {
             var sr = await this.CmdGetReplyStringAsyncIgnoreErrors("GV ", "", pri);
             if (sr.Length < 6)

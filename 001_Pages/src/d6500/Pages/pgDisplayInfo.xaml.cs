@@ -8,7 +8,6 @@ using PCiOS = Xamarin.Forms.PlatformConfiguration.iOS;
 using Valmezo;
 using Valmezo.Helpers;
 
-using D6500.Models;
 using System.Reflection;
 
 namespace D6500.Pages

@@ -9,6 +9,8 @@ using Android.Webkit;
 using Android.Graphics;
 using Android.Content.PM;
 
+[assembly: Dependency(typeof(D6500.Droid.DependencyService_Android.DependencySvc_Android))]
+
 namespace D6500.Droid.DependencyService_Android
 {
     class DependencySvc_Android : IDependencyService
@@ -94,6 +96,13 @@ namespace D6500.Droid.DependencyService_Android
                 return "Not Connected";
             }
            
+        }
+
+        public string GetIPAddress()
+        {
+            Android.Net.Wifi.WifiManager wm = (Android.Net.Wifi.WifiManager)Android.App.Application.Context.GetSystemService(Android.Content.Context.WifiService);
+            int ip = wm?.ConnectionInfo?.IpAddress ?? 0;
+            return new System.Net.IPAddress(BitConverter.GetBytes(ip)).ToString();
         }
 
         public void WriteLogInfo(string message)

@@ -2,8 +2,6 @@ using System;
 using Valmezo.CustomControls;
 using Valmezo.IConvereters;
 using Valmezo.Models;
-using Valmezo.WaveHAL;
-using Valmezo.Wifi;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Convert = System.Convert;
@@ -11,7 +9,6 @@ using TimeSpan = System.TimeSpan;
 
 namespace D6500.Pages;
 
-[QueryProperty("tv", "tv")]
 public partial class pgTimer : ContentPage
 {
     private StackLayout StkSingleIpMode;

@@ -1,7 +1,6 @@
 using Valmezo;
 using Valmezo.Helpers;
 using Valmezo.Models;
-using Valmezo.ViewModels;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -51,7 +50,7 @@ namespace D6500.Pages.InputSettingNav
 
         private async void DebounceTime_Tapped(object sender, EventArgs e)
         {
-            int promptReply = await Helpers.Config.PromptForNumericOption("Button Debounce Time (ms)", "Range 0-255", 0, 255, _TargetDisplay.BtnDebounceTimeText);
+            int promptReply = await Config.PromptForNumericOption("Button Debounce Time (ms)", "Range 0-255", 0, 255, _TargetDisplay.BtnDebounceTimeText);
 
             if (promptReply < 0)
                 return;
