@@ -422,7 +422,7 @@ namespace D6500
         {
             try
             {
-                ObservableCollection<Display> dbDisps = GetActiveDisplaysUnfiltered();
+                var dbDisps = AllDisplays.Where(disp => disp.Active).ToList();
                 foreach (var disp in dbDisps)
                     await disp.LoadMissingSettings(false);
             }

@@ -34,7 +34,8 @@ namespace Valmezo.Helpers
                         db.Insert(disp);
                         break;
                     case EnumUpdateAction.Update:
-                        db.Update(disp);
+                        if (db.Update(disp) == 0)   // not stored yet (its Add is still pending)
+                            db.Insert(disp);
                         break;
                     case EnumUpdateAction.Delete:
                         db.Delete(disp);
