@@ -771,7 +771,7 @@ namespace D6500.Pages
             lstVw.SelectedItem = null;
 
             // Reset the display list
-            DisplayList.Clear();
+            DisplayList = new ObservableCollection<Display>();
             DisplayList.Add(selDisp);
             TargetDisplay = DisplayList[0];
             MultipleDisplaySetOptionsMode = false;
