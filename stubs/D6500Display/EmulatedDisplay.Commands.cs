@@ -76,7 +76,7 @@ namespace D6500Display
         public TimeSpan ScanDuration { get; set; } = TimeSpan.FromSeconds(1);
 
         public byte[] Options => Read(() => _options.ToArray());
-        public byte TimerStatus => Read(() => _status);
+        public byte TimerStatus { get => Read(() => _status); set => Write(() => _status = value); }
         public int TimeIdx => Read(() => _timeIdx);
         public int OptionsIdx => Read(() => _optIdx);
         public TimeSpan T1Time => Read(() => _t[0].Time);
