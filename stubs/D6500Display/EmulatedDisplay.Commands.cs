@@ -42,7 +42,7 @@ namespace D6500Display
         readonly TimeSpan[] _chime = new TimeSpan[6];
         byte[] _options;
         string[] _networks;
-        int _firmware = 302, _pin, _timeIdx, _optIdx, _units, _chimes, _secm;
+        int _firmware = 302, _pin, _newPin, _timeIdx, _optIdx, _units, _chimes, _secm;
         byte _status, _bright, _scd, _raster;
         long _last = Stopwatch.GetTimestamp(), _clockAnchor = Stopwatch.GetTimestamp(), _scanUntil;
         TimeSpan _clockBase = DateTime.Now - new DateTime(1970, 1, 1);
@@ -54,7 +54,11 @@ namespace D6500Display
 
         // ---- state, for assertions (and a few setters for test set-up) ----
         public int Firmware { get => Read(() => _firmware); set => Write(() => _firmware = value); }
-        public int Pin { get => Read(() => _pin); set => Write(() => _pin = value); }
+        /// <summary>The pin the display checks now. Setting it also sets the module's configured pin (PendingPin).</summary>
+        public int Pin { get => Read(() => _pin); set => Write(() => _pin = _newPin = value); }
+        /// <summary>The pin the Wi-Fi module holds (what ?M_PIN_ answers): *M_PIN_ sets it, the next *W_CON_ / *M_RST_ puts it in force,
+        /// as Display.ConfigureWiFi expects (it sends *W_CON_ with the pin it had before *M_PIN_).</summary>
+        public int PendingPin => Read(() => _newPin);
         public string DeviceName { get => Read(() => _name); set => Write(() => _name = value); }
         public string Ssid { get => Read(() => _ssid); set => Write(() => _ssid = value); }
         public string Password => Read(() => _pwd);
@@ -128,7 +132,7 @@ namespace D6500Display
             _mask = "255.255.255.0";
             _gate4 = $"{b[0]}.{b[1]}.{b[2]}.1";
             _name = _factoryName;
-            _pin = _factoryPin;
+            _pin = _newPin = _factoryPin;
         }
 
         // Joins the configured SSID if the radio sees it.
@@ -319,7 +323,7 @@ namespace D6500Display
                 case "SB": Need(a, 1); if (a[0] < 1 || a[0] > 101) throw new CmdError(103); _bright = a[0]; return OK;
                 case "SCD": Need(a, 1); _scd = a[0]; return OK;
                 case "SR": Need(a, 1); _raster = a[0]; return OK;
-                case "SP ": Need(a, 2); if (a[0] > 99 || a[1] > 99) throw new CmdError(103); _pin = a[0] * 100 + a[1]; return OK;
+                case "SP ": Need(a, 2); if (a[0] > 99 || a[1] > 99) throw new CmdError(103); _pin = _newPin = a[0] * 100 + a[1]; return OK;
                 case "OCM": _chimes++; return OK;
                 case "ORF": ResetDisplay(); return OK;
                 case "ORB":
@@ -334,7 +338,7 @@ namespace D6500Display
                 case "?W_BSSD": return T(_connBssid);
                 case "?I_PWD_": return T(_pwd);
                 case "?M_DID_": return T(_name);
-                case "?M_PIN_": return T(_pin.ToString("D4", CultureInfo.InvariantCulture));
+                case "?M_PIN_": return T(_newPin.ToString("D4", CultureInfo.InvariantCulture));
                 case "?I_DHCP": return T(_dhcp ? "1" : "0");
                 case "?I_IPAD": return T(_dhcpIp);
                 case "?I_NETM": return T(_mask);
@@ -362,7 +366,7 @@ namespace D6500Display
                     {
                         var p = Str(a, 4);
                         if (p.Length == 0 || !p.All(char.IsAsciiDigit)) throw new CmdError(103);
-                        _pin = int.Parse(p, CultureInfo.InvariantCulture);
+                        _newPin = int.Parse(p, CultureInfo.InvariantCulture);   // in force from the next *W_CON_ / *M_RST_
                         return OK;
                     }
                 case "*I_DHCP":
@@ -380,6 +384,7 @@ namespace D6500Display
                 case "*W_CON_":
                 case "*M_RST_":
                     Connect();
+                    _pin = _newPin;
                     return OK;
                 case "*M_FACT": ResetModule(); return OK;
                 case "*W_SCAN": _scanUntil = Stopwatch.GetTimestamp() + (long)(ScanDuration.TotalSeconds * Stopwatch.Frequency); return OK;

@@ -190,7 +190,7 @@ namespace D6500.Pages
                 WiFiNetworkModel selectedItem = listView.SelectedItem as WiFiNetworkModel;
                 if (selectedItem == null) return;
 
-                await Shell.Current.GoToAsync($"..?SSID={selectedItem.network_name}&BSSID={selectedItem.BSSID}");
+                await Shell.Current.GoToAsync($"..?SSID={Uri.EscapeDataString(selectedItem.network_name)}&BSSID={Uri.EscapeDataString(selectedItem.BSSID ?? "")}");
 
             }
             catch (Exception ex)
