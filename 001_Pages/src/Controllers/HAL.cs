@@ -824,6 +824,8 @@ namespace D6500
             App.Me.TH.BlockRefreshTimer();
             Last_OptIdx++;
             TimerOptions tmpOptions = new() { bytevalue = optionBytes };
+            if (Target.OptionBits.Display_Size == 0)  // display size needs to be read to prevent being overwritten (as SetOptions_ActiveDisplays)
+                await Target.GetOptions(MessagePriority.Critical);
             int tmp = Target.OptionBits.Display_Size;
             tmpOptions.Display_Size = tmp;
             await Config.RunFuncShowErrors(Target.SetOptions(tmpOptions.bytevalue), Target.IP + " Err set options");
