@@ -1,6 +1,8 @@
 // Stand-in for Xamarin.Forms (not served here): Shell navigation. "//route" switches to a ShellContent
 // (its page made once from ContentTemplate and reused), registered routes push fresh pages, ".." pops,
 // "?a=b&c=d" is applied to the [QueryProperty] properties of the page shown after the navigation.
+// An animated push or pop (GoToAsync's default, and the back button) shows the new top page after the
+// platform's page transition: its OnAppearing (and the old page's OnDisappearing) follow a short delay.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -135,6 +137,8 @@ namespace Xamarin.Forms
         public static readonly BindableProperty FlyoutIsPresentedProperty = BindableProperty.Create(nameof(FlyoutIsPresented), typeof(bool), typeof(Shell));
         public static readonly BindableProperty FlyoutHeaderTemplateProperty = BindableProperty.Create(nameof(FlyoutHeaderTemplate), typeof(DataTemplate), typeof(Shell));
 
+        const int TransitionMilliseconds = 300;   // about Android's fragment transition
+
         ShellContent current;
         Page shown;
         object flyoutHeader;
@@ -178,8 +182,7 @@ namespace Xamarin.Forms
         {
             try
             {
-                Navigate(state?.Location.OriginalString ?? "");
-                return Task.CompletedTask;
+                return Navigate(state?.Location.OriginalString ?? "", animate);
             }
             catch (Exception ex)
             {
@@ -198,7 +201,7 @@ namespace Xamarin.Forms
             return (Page)Activator.CreateInstance(type);
         }
 
-        void Navigate(string location)
+        Task Navigate(string location, bool animate)
         {
             string path = location, query = null;
             int q = location.IndexOf('?');
@@ -232,13 +235,35 @@ namespace Xamarin.Forms
             }
 
             var top = stack.Count > 0 ? stack[stack.Count - 1].Page : target.RootPage;   // made before anything changes
+            bool transition = animate && target == current && !stack.SequenceEqual(target.Pushed);   // a push or pop on screen
             foreach (var (_, page) in stack) page.Parent = target;
             target.Pushed.Clear();
             target.Pushed.AddRange(stack);
             if (target != current) FlyoutIsPresented = false;
             current = target;
             ApplyQuery(top, query);
+            if (transition) return AfterTransition();
             UpdateShown();
+            return Task.CompletedTask;
+        }
+
+        /// <summary>The page change is shown once the transition ends, on the main thread; the text host counts it as work in progress.</summary>
+        Task AfterTransition()
+        {
+            var loop = MainLoop.Instance;
+            if (loop == null || !IsShown) { UpdateShown(); return Task.CompletedTask; }
+            var done = new TaskCompletionSource<object>(TaskCreationOptions.RunContinuationsAsynchronously);
+            loop.OperationStarted();
+            Task.Delay(TransitionMilliseconds).ContinueWith(_ => loop.Post(__ =>
+            {
+                try { UpdateShown(); }
+                finally
+                {
+                    loop.OperationCompleted();
+                    done.TrySetResult(null);
+                }
+            }, null));
+            return done.Task;
         }
 
         static void ApplyQuery(Page page, string query)
@@ -296,7 +321,7 @@ namespace Xamarin.Forms
             if (FlyoutIsPresented) { FlyoutIsPresented = false; return true; }
             var page = CurrentPage;
             if (page != null && page.SendBackButtonPressed()) return true;
-            if (PushedCount > 0) { Navigate(".."); return true; }
+            if (PushedCount > 0) { Navigate("..", true); return true; }
             return OnBackButtonPressed();
         }
     }
