@@ -397,6 +397,7 @@ namespace Valmezo.Models
                 {
                     ot.ReloadTime = value;
                     this.OnPropertyChanged(nameof(this.T2ReloadTime));
+                    this.UpdateT2ReloadTimeText();
                 }
             }
         }
