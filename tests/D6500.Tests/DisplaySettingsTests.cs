@@ -141,7 +141,9 @@ namespace D6500.Tests
             app.Do("tap SETTINGS");
             string wifi = app.Do("tap WiFiSettings_Tapped");
             Assert.StartsWith("=== WiFiConfiguration \"WiFi Configuration\" //displays/settings0/wifi ===", wifi);
-            Assert.Contains("Label lblPin \"1234\"", wifi);   // the display's own pin: Connect keeps it
+            Assert.Contains("Label lblPin \"0000\"", wifi);
+            app.Do("tap SetPin_Tapped");
+            Assert.Contains("Label lblPin \"1234\"", app.Do("1234"));   // Connect sends the pin shown: keep Gym's own
             Assert.StartsWith("ALERT Alert: SSID cannot be blank [OK]", app.Do("tap CONNECT"));
             app.Do("OK");
             Assert.DoesNotContain(gym.Commands, c => c.Command.StartsWith("*"));

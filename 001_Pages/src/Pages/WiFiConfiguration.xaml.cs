@@ -20,12 +20,6 @@ namespace D6500.Pages
         public WiFiConfiguration()
         {
             InitializeComponent();
-            // Connect sends this pin to the display(s): start from the display's own pin, not a silent reset to 0000
-            var pin = pgDisplayList.TargetDisplay?.Pin;
-            if (!string.IsNullOrEmpty(pin) && Regex.IsMatch(pin, "^[0-9]{1,4}$"))
-            {
-                lblPin.Text = int.Parse(pin).ToString("D4");
-            }
         }
         protected override void OnAppearing()
         {

@@ -38,9 +38,6 @@ namespace D6500.Pages
             if (_Display == null)
                 return;
 
-            // Update Firmware only for a display that answered (not the demo display shown when none is picked)
-            btnUpdateFirmware.IsVisible = _Display.Firmware > 0 && !string.IsNullOrEmpty(_Display.IP);
-
 
             Style lblSetting = new Style(typeof(Label));
             try
@@ -52,7 +49,6 @@ namespace D6500.Pages
                 Console.WriteLine(ex);
             }
 
-            SL0.Children.Clear();   // OnAppearing runs again when the app comes back to the front: list once
             foreach (PropertyInfo p in typeof(Display).GetProperties())
             {
                 if (p.Name == nameof(Display.OptionBytes))
