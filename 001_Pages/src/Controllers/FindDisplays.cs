@@ -105,8 +105,9 @@ namespace D6500
         private static async Task ProbeAddress(string address)
         {
             Display disp = await HAL.FindDisplay(address, Display.MessagePriority.FastPing);
-            if (disp != null)
-                Report(FindDisplayTypes.Display, 1, disp);
+            if (disp == null) return;
+            disp.MAC = await disp.GetMACAddress();   // AddorUpdateDisplay knows a display by its MAC first (its IP may have changed)
+            Report(FindDisplayTypes.Display, 1, disp);
         }
 
         private static CancellationToken NewScan()
