@@ -204,6 +204,7 @@ namespace D6500.Pages
             // Abort if instructed to do so
             if (newCount < 0) return;
 
+            HAL.MasterDisplay.UnitCount = newCount;
             await HAL.SetUnitCount_ActiveDisplays(newCount);
         }
 
