@@ -259,7 +259,7 @@ namespace D6500Display
                     {
                         Need(a, 7);
                         var t = _t[cmd[2] - '1'];
-                        t.Time = ReadMftm(a, 0);
+                        t.Time = ReadMftm(a, 0, belowZeroIsZero: true);   // pgDay sends a count-down day count 0 as minus the time of day
                         t.Flags = a[6];
                         _timeIdx = Bump(_timeIdx);
                         Advance();
@@ -403,10 +403,11 @@ namespace D6500Display
         static byte[] Mftm(TimeSpan t) =>
             BitConverter.GetBytes((int)t.TotalSeconds).Concat(BitConverter.GetBytes((short)(t.Milliseconds / 10))).ToArray();
 
-        static TimeSpan ReadMftm(byte[] a, int o)
+        static TimeSpan ReadMftm(byte[] a, int o, bool belowZeroIsZero = false)
         {
             int sec = BitConverter.ToInt32(a, o);
             short hs = BitConverter.ToInt16(a, o + 4);
+            if (belowZeroIsZero && sec <= 0 && hs <= 0 && hs >= -99) return TimeSpan.Zero;
             if (sec < 0 || hs < 0 || hs > 99) throw new CmdError(103);
             return TimeSpan.FromSeconds(sec) + TimeSpan.FromMilliseconds(10 * hs);
         }
