@@ -47,14 +47,7 @@ namespace Xamarin.Forms
 
         public static readonly Color Default = new Color(true);
         public static readonly Color Transparent = new Color(1, 1, 1, 0);
-        public static readonly Color Black = FromHex("#000000");
-        public static readonly Color White = FromHex("#FFFFFF");
-        public static readonly Color Gray = FromHex("#808080");
-        public static readonly Color Red = FromHex("#FF0000");
-        public static readonly Color Green = FromHex("#008000");
-        public static readonly Color Blue = FromHex("#0000FF");
         public static readonly Color Yellow = FromHex("#FFFF00");
-        public static readonly Color Orange = FromHex("#FFA500");
         public static readonly Color WhiteSmoke = FromHex("#F5F5F5");
 
         public static Color FromHex(string hex)
@@ -221,12 +214,8 @@ namespace Xamarin.Forms
         internal Keyboard(string name) { this.name = name; }
         public static Keyboard Default { get; } = new Keyboard("Default");
         public static Keyboard Plain { get; } = new Keyboard("Plain");
-        public static Keyboard Text { get; } = new Keyboard("Text");
         public static Keyboard Numeric { get; } = new Keyboard("Numeric");
         public static Keyboard Telephone { get; } = new Keyboard("Telephone");
-        public static Keyboard Email { get; } = new Keyboard("Email");
-        public static Keyboard Url { get; } = new Keyboard("Url");
-        public static Keyboard Chat { get; } = new Keyboard("Chat");
         public static Keyboard Create(KeyboardFlags flags) => new Keyboard("Custom(" + flags + ")");
         public override string ToString() => name;
 
