@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading;
 using D6500Display;
@@ -76,14 +77,16 @@ namespace D6500.Tests
                 while (true)
                 {
                     string text = output.ToString(from, output.Length - from);
-                    foreach (string line in text.Split('\n'))
-                        foreach (string end in Ends)
-                            if (line.StartsWith(end))
-                            {
-                                int cut = text.IndexOf(line + "\n", StringComparison.Ordinal) + line.Length + 1;
-                                from += cut;
-                                return text.Substring(0, cut);
-                            }
+                    int cut = 0;
+                    foreach (string line in text.Split('\n').SkipLast(1))   // whole lines only
+                    {
+                        cut += line.Length + 1;
+                        if (Array.Exists(Ends, end => line.StartsWith(end)))
+                        {
+                            from += cut;
+                            return text.Substring(0, cut);
+                        }
+                    }
                     if (closed || DateTime.Now > deadline)
                         throw new TimeoutException("the app printed no screen:\n" + text);
                     Monitor.Wait(output, 500);
