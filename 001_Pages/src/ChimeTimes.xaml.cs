@@ -142,6 +142,7 @@ namespace D6500.Pages.ChimeSettingNav
             {
                 OffsetToAdd += TimeSpan.FromHours(12);
             }
+            bool isAm = ret.Contains("A");
 
             //Sanitize input for anything that might break TimeSpan.Parse
             ret = ret.Replace("A", "");
@@ -158,6 +159,10 @@ namespace D6500.Pages.ChimeSettingNav
             if (TS < TimeSpan.FromHours(12))
             {
                 TS += OffsetToAdd;
+            }
+            else if (isAm && TS < TimeSpan.FromHours(13))
+            {
+                TS -= TimeSpan.FromHours(12);
             }
 
             return TS;

@@ -101,8 +101,11 @@ namespace D6500.Tests
             app.Do("OK");
             app.Do("tap Chime1_Tapped");
             Assert.Contains("Label \"22:30:00\"", app.Do("10:30 PM"));
+            app.Do("tap Chime2_Tapped");
+            Assert.Contains("Label \"00:15:00\"", app.Do("12:15 AM"));   // the twelve o'clock hour AM is past midnight
             app.Do("back");
             Assert.All(all, d => Assert.Equal(new TimeSpan(22, 30, 0), d.ChimeTimes[0]));
+            Assert.All(all, d => Assert.Equal(new TimeSpan(0, 15, 0), d.ChimeTimes[1]));
 
             string view = app.Do("tap ViewSettings_Tapped");
             Assert.Matches("Label \"Four Digit\"(.|\n)*Label \"Seconds\"(.|\n)*Label \"Hours\"", view);
