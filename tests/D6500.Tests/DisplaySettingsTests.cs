@@ -8,7 +8,7 @@ using Xunit;
 namespace D6500.Tests
 {
     // Jobs 5 (display settings: settings0, settings1), 6 (display info) and 7 (Wi-Fi setup: wifi, wifiscan);
-    // the phone on 127.0.80-82.1, displays on 127.0.80-83.x
+    // the phone on 127.0.80-82.1 and 127.0.84.1, displays on 127.0.80-84.x
     public class DisplaySettingsTests
     {
         [Fact]
@@ -89,6 +89,23 @@ namespace D6500.Tests
             again.Do("back");
             again.Do("select lstVw_DisplayList_ItemSelected 127.0.80.2");
             Assert.Contains("Switch IsActiveToggle on", again.Do("tap SETTINGS"));
+        }
+
+        [Fact]
+        public void SetPin_TheDisplayInViewIsReadWithTheNewPin()
+        {
+            using var displays = new Displays();
+            var lobby = displays.Start("127.0.84.2", pin: 1234, name: "Lobby");
+            using var app = new AppSession("127.0.84.1");
+            Assert.Contains("\"127.0.84.2\"", app.Do("wait 1"));
+            app.Do("select lstVw_DisplayList_ItemSelected 127.0.84.2");
+            app.Do("tap SETTINGS");
+            app.Do("tap SetPin_Tapped");
+            app.Do("1234");
+            app.Do("back");
+            lobby.ClearCommands();
+            Assert.DoesNotContain("TOAST Failed to read current clock time", app.Do("go //clock"));
+            Assert.Equal(1, lobby.CountOf("GRT"));
         }
 
         [Fact]

@@ -120,8 +120,12 @@ namespace D6500
             int QMax, EMax;
             if (ActiveDisplays.Count > 0)
             {
-                QMax = ActiveDisplays.Select(disp => disp.QuedMsgsOld()).ToList().Max();
-                EMax = ActiveDisplays.Select(disp => disp.FailedMsgCount).ToList().Max();
+                try
+                {
+                    QMax = ActiveDisplays.Select(disp => disp.QuedMsgsOld()).ToList().Max();
+                    EMax = ActiveDisplays.Select(disp => disp.FailedMsgCount).ToList().Max();
+                }
+                catch (InvalidOperationException) { return; }   // the list is being rebuilt on the main thread: the next tick reads it
             }
             else
             {
@@ -471,13 +475,13 @@ namespace D6500
         }
         public static void Master_SetDisplay(Display source)
         {
+            MasterDisplay.Pin = source.Pin;   // also for the same display: its pin may have been set since
             if (MasterDisplay.IP == source.IP) return;
             _Master_TS_Loaded = false;
             _Master_Options_Loaded = false;
             _Master_Chime_Reload_Loaded = false;
             CopyDisplayProps(MasterDisplay, source);
             MasterDisplay.Active = source.Active;
-            MasterDisplay.Pin = source.Pin;
         }
         public static async Task<bool> Master_LoadSettings(MessagePriority pri)
         {
@@ -650,8 +654,9 @@ namespace D6500
                         if (success == false) return false;
                     }
                     int tmp = disp.OptionBits.Display_Size;
-                    tmpOptions.Display_Size = tmp;
-                    success = await disp.SetOptions(tmpOptions.bytevalue);
+                    TimerOptions dispOptions = new() { bytevalue = optionBytes };   // each display its own copy: the tasks run side by side
+                    dispOptions.Display_Size = tmp;
+                    success = await disp.SetOptions(dispOptions.bytevalue);
                     if (success == false) return false;
                     success = await disp.SaveSettingsTCP();
                     return success;
@@ -825,7 +830,9 @@ namespace D6500
             Last_OptIdx++;
             TimerOptions tmpOptions = new() { bytevalue = optionBytes };
             if (Target.OptionBits.Display_Size == 0)  // display size needs to be read to prevent being overwritten (as SetOptions_ActiveDisplays)
-                await Target.GetOptions(MessagePriority.Critical);
+            {
+                if (await Target.GetOptions(MessagePriority.Critical) == false) return;
+            }
             int tmp = Target.OptionBits.Display_Size;
             tmpOptions.Display_Size = tmp;
             await Config.RunFuncShowErrors(Target.SetOptions(tmpOptions.bytevalue), Target.IP + " Err set options");
