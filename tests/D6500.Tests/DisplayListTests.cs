@@ -23,6 +23,7 @@ namespace D6500.Tests
             Assert.Contains("PROMPT Set Pin: Display responded: incorrect pin", app.Do("127.0.23.2"));
             Assert.Contains("Row 1 \"Lobby\" \"127.0.23.2\"", app.Do("1234"));
             Assert.Equal(1234, lobby.Pin);
+            Assert.Equal(1, lobby.CountOf("GO "));   // the new display's options are read once
 
             using var again = new AppSession("127.0.22.1", app.AppData);
             Assert.Contains("Row 1 \"Lobby\" \"127.0.23.2\"", again.Do("go //displays"));

@@ -67,6 +67,7 @@ namespace Valmezo.Models
                 if (value != this._IP)
                 {
                     this._IP = value;
+                    foreach (var kv in this._MsgQue) kv.Value.TCS?.TrySetResult(null);   // callers waiting on a dropped message get no reply
                     this._MsgQue.Clear();
                     this.OnPropertyChanged(nameof(this.IP));
                 }
@@ -1283,7 +1284,7 @@ namespace Valmezo.Models
                             }
 
                             await Task.Delay(1);
-                            mw.TCS?.SetResult(mw.ReplyBytes);
+                            mw.TCS?.TrySetResult(mw.ReplyBytes);
                             if (mw.CallBackHandler != null)
                             {
                                 mw.CallBackHandler?.Invoke(mw);
@@ -1794,6 +1795,7 @@ namespace Valmezo.Models
         {
             var bytes = BitConverter.GetBytes((uint)ElapsedSecondsSince1970);
             var retval = await this.CmdSetBytesAsync("SRT", bytes, MessagePriority.Standard);
+            this.RealTimeClockTime = TimeSpan.FromSeconds((uint)ElapsedSecondsSince1970);
             this.UpdateClockTimeText();
             return retval;
         }
@@ -2317,7 +2319,7 @@ namespace Valmezo.Models
             }
 
             bool OptionsRetrieved;
-            if (ForceOptionsRefresh || this.OptionBytes == null)
+            if (ForceOptionsRefresh || this._optionbytes == null)
             {
                 OptionsRetrieved = await this.GetOptions();
             }
@@ -2529,7 +2531,10 @@ namespace Valmezo.Models
             // Start New WiFi Connection
             await this.CmdSetStrAsyncIgnoreErrors("*W_CON_", "1", MessagePriority.FastPing);
                 
-            this.Pin = AppPin;
+            if (!string.IsNullOrEmpty(AppPin))
+            {
+                this.Pin = AppPin;
+            }
             return true;
         }
 
