@@ -14,7 +14,7 @@ namespace Valmezo.IConvereters
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            return value;
+            return !(bool)value;
         }
 
         public object ProvideValue(IServiceProvider serviceProvider)

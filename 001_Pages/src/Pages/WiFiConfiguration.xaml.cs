@@ -110,6 +110,8 @@ namespace D6500.Pages
             catch (Exception ex)
             {
                 AnalyticsService.Report(ex);
+                Config.DismissLoadingDialog();
+                ConnectBtn.IsVisible = true;
             }
         }
         private void dhcpSwitch_Toggled(object sender, ToggledEventArgs e)

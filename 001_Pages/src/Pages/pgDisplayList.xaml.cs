@@ -375,13 +375,13 @@ namespace D6500.Pages
             return false;
         }
 
-        protected override void OnDisappearing()
+        protected override async void OnDisappearing()
         {
             isClicked = false;
             App.Me.TH.StopPollTimer();
             CancelScan();
             FindDisplays.ScanProgressUpdate -= FindDisplays_ScanProgressUpdate;
-            App.Me.TH.RebuildDisplaysList();
+            await App.Me.TH.RebuildDisplaysList();
             if (HAL.ActiveDisplays.Count <= 0)
             {
                 Config.DisplayAlertMainPage("Warning", "No active displays found.  Display updates will fail.");
@@ -708,6 +708,7 @@ namespace D6500.Pages
             catch (Exception e3)
             {
                 Console.WriteLine(e3);
+                Config.DismissLoadingDialog();
             }
             finally
             {

@@ -173,6 +173,8 @@ namespace D6500.Pages
                 catch (Exception ex)
                 {
                     Config.ShowToast(ex.Message, false);
+                    Config.DismissLoadingDialog();
+                    return;   // the display kept its name: so does the app
                 }
 
                 Config.DismissLoadingDialog();
@@ -257,8 +259,7 @@ namespace D6500.Pages
                 bool results = await Disp.SetDeviceName(NewValue);
                 if (results == false)
                 {
-                    Config.ShowToast("Failed to set display name", false);
-                    return;
+                    throw new Exception("Failed to set display name");
                 }
             }
             catch (Exception ex)

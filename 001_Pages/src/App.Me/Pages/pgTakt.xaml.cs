@@ -92,7 +92,8 @@ namespace D6500.Pages
             App.Me.TH.StopPollTimer();
 
 
-            await OnAppearingBackgroundLoad();
+            try { await OnAppearingBackgroundLoad(); }
+            catch (Exception ex) { Console.WriteLine(ex); }
 
                 
             // Restart the timer loop

@@ -18,7 +18,8 @@ namespace D6500.Pages
         protected override async void OnAppearing()
         {
             App.Me.TH.StopPollTimer();
-            await OnAppearingBackgroundLoad();
+            try { await OnAppearingBackgroundLoad(); }
+            catch (Exception ex) { Console.WriteLine(ex); }
             App.Me.TH.StartPollTimer();
             SetBinding();
         }

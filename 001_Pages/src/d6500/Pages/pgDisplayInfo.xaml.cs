@@ -49,6 +49,7 @@ namespace D6500.Pages
                 Console.WriteLine(ex);
             }
 
+            SL0.Children.Clear();   // appearing again (back from another tab) lists the display once
             foreach (PropertyInfo p in typeof(Display).GetProperties())
             {
                 if (p.Name == nameof(Display.OptionBytes))

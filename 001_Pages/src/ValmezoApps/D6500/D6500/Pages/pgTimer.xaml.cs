@@ -91,7 +91,8 @@ public partial class pgTimer : ContentPage
         // editing while we are in the timer page - it causes it to loose edits.
         App.Me.TH.StopPollTimer();
 
-        await OnAppearingBackgroundLoad();
+        try { await OnAppearingBackgroundLoad(); }
+        catch (Exception ex) { Console.WriteLine(ex); }
 
         // restart poll as we are done 
         App.Me.TH.StartPollTimer();
