@@ -1795,7 +1795,10 @@ namespace Valmezo.Models
         {
             var bytes = BitConverter.GetBytes((uint)ElapsedSecondsSince1970);
             var retval = await this.CmdSetBytesAsync("SRT", bytes, MessagePriority.Standard);
-            this.RealTimeClockTime = TimeSpan.FromSeconds((uint)ElapsedSecondsSince1970);
+            if (retval)
+            {
+                this.RealTimeClockTime = TimeSpan.FromSeconds((uint)ElapsedSecondsSince1970);
+            }
             this.UpdateClockTimeText();
             return retval;
         }
