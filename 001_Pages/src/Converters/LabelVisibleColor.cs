@@ -3,7 +3,7 @@ using System.Globalization;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
-namespace Valmezo.IConvereters
+namespace Valmezo.Converters
 {
     internal class LabelVisibleColor : IValueConverter, IMarkupExtension
     {

@@ -1,6 +1,6 @@
 using System;
 using Valmezo.CustomControls;
-using Valmezo.IConvereters;
+using Valmezo.Converters;
 using Valmezo.Models;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

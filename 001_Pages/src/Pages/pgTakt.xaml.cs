@@ -9,7 +9,7 @@ using Valmezo.CustomControls;
 using Xamarin.Forms.Internals;
 
 
-using Valmezo.IConvereters;
+using Valmezo.Converters;
 using Valmezo.Models;
 using Valmezo.Helpers;
 
