@@ -15,7 +15,7 @@ namespace Valmezo.CustomControls
         {
             InitializeComponent();
             // subscribe to different events
-            App.Me.TH.StatusColorChanged += TAN_StatusColorChanged;
+            App.Me.TH.StatusColorChanged += TH_StatusColorChanged;
         }
 
         #region IDisposable Support
@@ -30,7 +30,7 @@ namespace Valmezo.CustomControls
             if (IsOKtoDisposeManagedResources)
             {
                 // Managed Resources (no destructor)
-                if (App.Me.TH != null) { App.Me.TH.StatusColorChanged -= TAN_StatusColorChanged; }
+                if (App.Me.TH != null) { App.Me.TH.StatusColorChanged -= TH_StatusColorChanged; }
             }
         }
 
@@ -41,7 +41,7 @@ namespace Valmezo.CustomControls
         #endregion
 
 
-        private async void TAN_StatusColorChanged(object sender, StatusColorChangedEventArgs ea)
+        private async void TH_StatusColorChanged(object sender, StatusColorChangedEventArgs ea)
         {
             try
             {

@@ -77,12 +77,12 @@ namespace D6500.Pages
                     else
                     {
                         disp.IP = dhcpEnabled.IsToggled ? "" : lblIPAddress.Text;
-                        int? Dnum = null;
+                        int? pin = null;
                         if (!string.IsNullOrEmpty(lblPin.Text))
                         {
                             disp.Pin = lblPin.Text;
                             Int32.TryParse(disp.Pin, out int i);
-                            Dnum = i;
+                            pin = i;
                         }
 
                         //if mac and IP are blank means not found
@@ -92,7 +92,7 @@ namespace D6500.Pages
                         }
                         else
                         {
-                            await App.Me.TH.AddorUpdateDisplay(disp, null, Dnum);
+                            await App.Me.TH.AddorUpdateDisplay(disp, null, pin);
                         }
                         await DisplayAlert("Saved", "Connected display '" + disp.Name.Trim() + "' to WiFi " + lblSSID.Text, "OK");
                     }

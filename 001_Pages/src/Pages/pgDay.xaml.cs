@@ -55,12 +55,12 @@ namespace D6500.Pages
 
         async void btnT1Direction_Tapped(object sender, EventArgs e)
         {
-            var t1 = HAL.MasterDisplay.DailyCounterTimeText;
-            Double.TryParse (t1, out Double dDays);
+            var dayCountText = HAL.MasterDisplay.DailyCounterTimeText;
+            Double.TryParse (dayCountText, out Double dDays);
             HAL.MasterDisplay.TimerList[0].RunFlags.IsCountUp = !HAL.MasterDisplay.IsT1CountUp ? 1 : 0;
             HAL.MasterDisplay.UpdateT1ArrowDirection();
 
-            if (String.IsNullOrEmpty (t1))
+            if (String.IsNullOrEmpty (dayCountText))
                 Config.DisplayAlertMainPage ("Days Count", "Please set day count to apply new direction");
             else
                 await SetDayCount_ActiveDisplays (dDays);
@@ -88,8 +88,8 @@ namespace D6500.Pages
 
         async void DailyCounterTapped (object sender, EventArgs e)
         {
-            Int32.TryParse (HAL.MasterDisplay.DailyCounterTimeText, out Int32 t1);
-            var daycount = await Config.PromptForNumericOption ("Set Day Count", "0-9999", 0, 9999, t1.ToString ());
+            Int32.TryParse (HAL.MasterDisplay.DailyCounterTimeText, out Int32 days);
+            var daycount = await Config.PromptForNumericOption ("Set Day Count", "0-9999", 0, 9999, days.ToString ());
             if (daycount >= 0)
                 await SetDayCount_ActiveDisplays (daycount);		
         }

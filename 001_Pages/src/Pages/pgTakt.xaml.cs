@@ -34,7 +34,7 @@ namespace D6500.Pages
 
                 if (_tv.Split(",").Length < 7) return;
 
-                string  eventReceived = _tv.Split(",")[0];
+                string  dtype = _tv.Split(",")[0];
 
                 int.TryParse(_tv.Split(",")[1], out int timer);
                 int.TryParse(_tv.Split(",")[2], out int days);
@@ -51,7 +51,7 @@ namespace D6500.Pages
 
                 Display MD = HAL.MasterDisplay;
 
-                if (eventReceived == "T")
+                if (dtype == "T")
                 {
                     if (timer == 1)
                         Task.Run(async () => { try { await HAL.SetTimer1_ActiveDisplays(newTime); } catch (Exception e) { Console.WriteLine(e); }; });
@@ -329,7 +329,7 @@ namespace D6500.Pages
             // Time format is by time of day
             else
             {
-                List<string> timeString = new List<string>{
+                List<string> timeParms = new List<string>{
                     "R",
                     "2",
                     $"{newTime.Days}",
@@ -339,9 +339,9 @@ namespace D6500.Pages
                     $"{newTime.Milliseconds / 10}"
                 };
 
-                string t2 = string.Join(",", timeString);
+                string cmd = string.Join(",", timeParms);
 
-                await Shell.Current.GoToAsync($"settime?tv={t2}");
+                await Shell.Current.GoToAsync($"settime?tv={cmd}");
 
                 return;
             }

@@ -19,16 +19,16 @@ public partial class pgTimer : ContentPage
         {
             this._tv = Uri.UnescapeDataString(value ?? string.Empty);
             OnPropertyChanged(nameof(tv));
-            string[] dd = _tv.Split(',');
-            if (dd.Length < 7)
+            string[] timeParms = _tv.Split(',');
+            if (timeParms.Length < 7)
                 return;
-            string dtype = dd[0];
-            _ = int.TryParse(dd[1], out int tnum);
-            _ = int.TryParse(dd[2], out int days);
-            _ = int.TryParse(dd[3], out int hours);
-            _ = int.TryParse(dd[4], out int mins);
-            _ = int.TryParse(dd[5], out int secs);
-            _ = int.TryParse(dd[6], out int hsecs);
+            string dtype = timeParms[0];
+            _ = int.TryParse(timeParms[1], out int tnum);
+            _ = int.TryParse(timeParms[2], out int days);
+            _ = int.TryParse(timeParms[3], out int hours);
+            _ = int.TryParse(timeParms[4], out int mins);
+            _ = int.TryParse(timeParms[5], out int secs);
+            _ = int.TryParse(timeParms[6], out int hsecs);
 
             // Time/ReloadTime
             TimeSpan ts = TimeSpan.FromDays(days) + TimeSpan.FromHours(hours) + TimeSpan.FromMinutes(mins) + TimeSpan.FromSeconds(secs) + TimeSpan.FromMilliseconds(hsecs * 10);
@@ -320,7 +320,7 @@ public partial class pgTimer : ContentPage
         }
         else
         {
-            List<string> yy = new()
+            List<string> timeParms = new()
             {
                 "R",   // type
                 "1",   // T1
@@ -331,7 +331,7 @@ public partial class pgTimer : ContentPage
                 $"{ts.Milliseconds / 10}"  // HSec
            };
 
-            string cmd = string.Join(",", yy);
+            string cmd = string.Join(",", timeParms);
 
             await Shell.Current.GoToAsync($"settime?tv={cmd}");
         }
@@ -410,7 +410,7 @@ public partial class pgTimer : ContentPage
         }
         else
         {
-            List<string> yy = new()
+            List<string> timeParms = new()
             {
                 "R",   // type
                 "2",   // T2
@@ -421,7 +421,7 @@ public partial class pgTimer : ContentPage
                 $"{ts.Milliseconds / 10}"  // HSec
             };
 
-            string cmd = string.Join(",", yy);
+            string cmd = string.Join(",", timeParms);
 
             await Shell.Current.GoToAsync($"settime?tv={cmd}");
         }
@@ -500,16 +500,16 @@ public partial class pgTimer : ContentPage
         }
         else
         {
-            List<string> yy = new List<string>();
-            yy.Add("T");   // type
-            yy.Add("1");   // T1
-            yy.Add($"{ts.Days}");  //Days
-            yy.Add($"{ts.Hours}"); // Hours
-            yy.Add($"{ts.Minutes}"); // Mins
-            yy.Add($"{ts.Seconds}"); // Seconds
-            yy.Add($"{ts.Milliseconds / 10}");  // HSec
+            List<string> timeParms = new List<string>();
+            timeParms.Add("T");   // type
+            timeParms.Add("1");   // T1
+            timeParms.Add($"{ts.Days}");  //Days
+            timeParms.Add($"{ts.Hours}"); // Hours
+            timeParms.Add($"{ts.Minutes}"); // Mins
+            timeParms.Add($"{ts.Seconds}"); // Seconds
+            timeParms.Add($"{ts.Milliseconds / 10}");  // HSec
 
-            string cmd = string.Join(",", yy);
+            string cmd = string.Join(",", timeParms);
 
             await Shell.Current.GoToAsync($"settime?tv={cmd}");
         }
@@ -589,16 +589,16 @@ public partial class pgTimer : ContentPage
         }
         else
         {
-            List<string> yy = new List<string>();
-            yy.Add("T");   // type
-            yy.Add("2");   // T2
-            yy.Add($"{ts.Days}");  //Days
-            yy.Add($"{ts.Hours}"); // Hours
-            yy.Add($"{ts.Minutes}"); // Mins
-            yy.Add($"{ts.Seconds}"); // Seconds
-            yy.Add($"{ts.Milliseconds / 10}");  // HSec
+            List<string> timeParms = new List<string>();
+            timeParms.Add("T");   // type
+            timeParms.Add("2");   // T2
+            timeParms.Add($"{ts.Days}");  //Days
+            timeParms.Add($"{ts.Hours}"); // Hours
+            timeParms.Add($"{ts.Minutes}"); // Mins
+            timeParms.Add($"{ts.Seconds}"); // Seconds
+            timeParms.Add($"{ts.Milliseconds / 10}");  // HSec
 
-            string cmd = string.Join(",", yy);
+            string cmd = string.Join(",", timeParms);
 
             await Shell.Current.GoToAsync($"settime?tv={cmd}");
         }

@@ -1404,11 +1404,11 @@ namespace Valmezo.Models
             }
 
            
-            var CmdBytes2 = GenFunc.ByteArray_SubBytes(RawReplyBytes, 1, 0);
+            var ReplyBody = GenFunc.ByteArray_SubBytes(RawReplyBytes, 1, 0);
 
-            if (CmdBytes2.Length == 4)
+            if (ReplyBody.Length == 4)
             {
-                switch (CmdBytes2[3])
+                switch (ReplyBody[3])
                 {
                     case 100:
                         throw new Exception($"TCPCmd Error: Invalid Pin");
@@ -1421,9 +1421,9 @@ namespace Valmezo.Models
                 }
             }
 
-            if (!GenFunc.CompareByteArrays(CmdBytes, CmdBytes2, CmdLength))
+            if (!GenFunc.CompareByteArrays(CmdBytes, ReplyBody, CmdLength))
             {
-                if (!GenFunc.CompareByteArrays(CmdBytes, CmdBytes2, 3))
+                if (!GenFunc.CompareByteArrays(CmdBytes, ReplyBody, 3))
                 {
                     throw new Exception($"TCPCmd Error: Command {CmdName}: reply doesn't match '{Encoding.UTF8.GetString(RawReplyBytes)}'");
                 }
@@ -1431,7 +1431,7 @@ namespace Valmezo.Models
                 CmdLength = 3;
             }
 
-            var replyBytes = GenFunc.ByteArray_SubBytes(CmdBytes2, CmdLength, 0);
+            var replyBytes = GenFunc.ByteArray_SubBytes(ReplyBody, CmdLength, 0);
             
             return replyBytes;
         }
@@ -1483,17 +1483,17 @@ namespace Valmezo.Models
             this.ChimeTimeList[2] = this.Convert_TimeStructBytes_To_TimeSpan(in rb, 6);
                 
             
-            var u =  BitConverter.ToInt32(rb, 9);
-            var f = BitConverter.ToInt16(rb, 13);
-            this.TimerList[0].ReloadTime = this.Convert_MFTM_to_TimeSpan(u,f);
+            var sec = BitConverter.ToInt32(rb, 9);
+            var hs = BitConverter.ToInt16(rb, 13);
+            this.TimerList[0].ReloadTime = this.Convert_MFTM_to_TimeSpan(sec, hs);
 
             this.ChimeTimeList[3] = this.Convert_TimeStructBytes_To_TimeSpan(in rb, 15);
             this.ChimeTimeList[4] = this.Convert_TimeStructBytes_To_TimeSpan(in rb, 18);
             this.ChimeTimeList[5] = this.Convert_TimeStructBytes_To_TimeSpan(in rb, 21);
             
-            u =  BitConverter.ToInt32(rb, 24);
-            f = BitConverter.ToInt16(rb, 28);
-            this.TimerList[1].ReloadTime = this.Convert_MFTM_to_TimeSpan(u,f);
+            sec =  BitConverter.ToInt32(rb, 24);
+            hs = BitConverter.ToInt16(rb, 28);
+            this.TimerList[1].ReloadTime = this.Convert_MFTM_to_TimeSpan(sec, hs);
                 
                  
             
@@ -1592,9 +1592,9 @@ namespace Valmezo.Models
             }
 
             var sec = BitConverter.ToInt32(rb, 0);
-            var h = BitConverter.ToInt16(rb, 4);
+            var hs = BitConverter.ToInt16(rb, 4);
             
-            TO.Time = this.Convert_MFTM_to_TimeSpan(sec, h);
+            TO.Time = this.Convert_MFTM_to_TimeSpan(sec, hs);
                 
             TO.RunFlags.value = rb[6];
             if (SelectedTimer == TmrView.T1)
@@ -1620,8 +1620,8 @@ namespace Valmezo.Models
             }
 
             var sec = BitConverter.ToInt32(rb, 0);                
-            var msec = BitConverter.ToInt16(rb, 4);
-            this.CurTime = TimeSpan.FromSeconds(sec) + TimeSpan.FromMilliseconds(10 * msec);
+            var hs = BitConverter.ToInt16(rb, 4);
+            this.CurTime = TimeSpan.FromSeconds(sec) + TimeSpan.FromMilliseconds(10 * hs);
             return true;
         }
 
@@ -1809,12 +1809,12 @@ namespace Valmezo.Models
 
             var tobuf = new byte[1];
             var ot = this.TimerList[(int)tmr];
-            this.Convert_TimeSpan_to_MFTM(in NewTime, out var sec, out var msec);
+            this.Convert_TimeSpan_to_MFTM(in NewTime, out var sec, out var hs);
             var secbytes = BitConverter.GetBytes(sec);
-            var msecbytes = BitConverter.GetBytes(msec);
+            var hsbytes = BitConverter.GetBytes(hs);
             tobuf[0] = (byte)ot.RunFlags.value;
             fbuf.Add(secbytes);
-            fbuf.Add(msecbytes);
+            fbuf.Add(hsbytes);
             fbuf.Add(tobuf);
             var buf = GenFunc.JoinArrays(fbuf);
             if (tmr == TmrView.T1)
@@ -1864,15 +1864,15 @@ namespace Valmezo.Models
             var buf1 = new byte[1];
 
             var ot = this.TimerList[(int)TmrView.T2];
-            this.Convert_TimeSpan_to_MFTM(in ot.Time, out var sec, out var msec);
+            this.Convert_TimeSpan_to_MFTM(in ot.Time, out var sec, out var hs);
             var secbytes = BitConverter.GetBytes(sec);
-            var msecbytes = BitConverter.GetBytes(msec);
+            var hsbytes = BitConverter.GetBytes(hs);
             buf1[0] = (byte)ot.RunFlags.value;
             var buf2 = new byte[1];
             var buf3 = Encoding.UTF8.GetBytes(this.UnitCount.ToString());
             buf2[0] = 0;
             fBuf.Add(secbytes);
-            fBuf.Add(msecbytes);
+            fBuf.Add(hsbytes);
             fBuf.Add(buf1);
             fBuf.Add(buf3);
             fBuf.Add(buf2);
