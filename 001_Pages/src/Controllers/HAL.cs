@@ -653,9 +653,8 @@ namespace D6500
                         success = await disp.GetOptions(MessagePriority.Critical);
                         if (success == false) return false;
                     }
-                    int tmp = disp.OptionBits.Display_Size;
                     TimerOptions dispOptions = new() { bytevalue = optionBytes };   // each display its own copy: the tasks run side by side
-                    dispOptions.Display_Size = tmp;
+                    dispOptions.Display_Size = disp.OptionBits.Display_Size;
                     success = await disp.SetOptions(dispOptions.bytevalue);
                     if (success == false) return false;
                     success = await disp.SaveSettingsTCP();
@@ -811,9 +810,7 @@ namespace D6500
         }
         public static async Task<bool> SetRealTimeClock(Display TargetDisp, Display SourceDisp)
         {
-            double TS;
-            TS = ConvertToUnixTimeFromLocal(DateTime.Now.Date + SourceDisp.RealTimeClockTime);
-            return await Config.RunFuncShowErrors(TargetDisp.SetRealTimeClock(TS), TargetDisp.IP + " Err set time");
+            return await Config.RunFuncShowErrors(TargetDisp.SetRealTimeClock(ConvertToUnixTimeFromLocal(DateTime.Now.Date + SourceDisp.RealTimeClockTime)), TargetDisp.IP + " Err set time");
         }
         public static async Task<bool> SetButtonEvent(Display disp, TmrView t, TimerEventFlags ButtonPress)
         {
@@ -833,8 +830,7 @@ namespace D6500
             {
                 if (await Target.GetOptions(MessagePriority.Critical) == false) return;
             }
-            int tmp = Target.OptionBits.Display_Size;
-            tmpOptions.Display_Size = tmp;
+            tmpOptions.Display_Size = Target.OptionBits.Display_Size;
             await Config.RunFuncShowErrors(Target.SetOptions(tmpOptions.bytevalue), Target.IP + " Err set options");
         }
 

@@ -120,8 +120,7 @@ namespace Valmezo.Controllers
 
             if (string.IsNullOrEmpty(address))
             {
-                byte[] temp = new byte[0];
-                return temp;
+                return new byte[0];
             }
 
             ///////////

@@ -44,8 +44,7 @@ namespace Valmezo.Helpers
             var tcs = new TaskCompletionSource<bool>();
             Xamarin.Forms.Device.BeginInvokeOnMainThread(async () =>
             {
-                var Yesorno = await Currentpage().DisplayAlert(title, message, acceptstr, cancelstr);
-                tcs.SetResult(Yesorno);
+                tcs.SetResult(await Currentpage().DisplayAlert(title, message, acceptstr, cancelstr));
             });
             return tcs.Task;
         }
@@ -168,8 +167,7 @@ namespace Valmezo.Helpers
             }
             catch (Exception ex)
             {
-                IDependencyService DS = Xamarin.Forms.DependencyService.Get<IDependencyService>();
-                DS.WriteLogError(ex);
+                Xamarin.Forms.DependencyService.Get<IDependencyService>().WriteLogError(ex);
             }
         }
 
@@ -190,8 +188,7 @@ namespace Valmezo.Helpers
             }
             catch (Exception ex)
             {
-                IDependencyService DS = Xamarin.Forms.DependencyService.Get<IDependencyService>();
-                DS.WriteLogError(ex);
+                Xamarin.Forms.DependencyService.Get<IDependencyService>().WriteLogError(ex);
             }
         }
 
@@ -215,8 +212,7 @@ namespace Valmezo.Helpers
             }
             catch (Exception ex)
             {
-                IDependencyService DS = Xamarin.Forms.DependencyService.Get<IDependencyService>();
-                DS.WriteLogError(ex);
+                Xamarin.Forms.DependencyService.Get<IDependencyService>().WriteLogError(ex);
                 return false;
             }
         }

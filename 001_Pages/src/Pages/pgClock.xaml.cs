@@ -1,4 +1,5 @@
 using System;
+using Valmezo.Enumeration;
 using Valmezo.Helpers;
 using Valmezo.Models;
 using Xamarin.Forms;
@@ -33,8 +34,8 @@ namespace D6500.Pages
                 if (await Config.DisplayAlertMainPage_Task("Alerts", "Change mode to Clock?", "Yes", "No"))
                 {
                     await HAL.SetTimerStatus_ActiveDisplays(aDisplay.TimerStatus.ViewTmr, Display.TmrMode.Clock);
-                    aDisplay.OptionBits.Display_STU = 1;
-                    aDisplay.OptionBits.Display_LTU = 3;
+                    aDisplay.OptionBits.Display_STU = (int)Enumerations.DisplayRangeLock.Seconds;
+                    aDisplay.OptionBits.Display_LTU = (int)Enumerations.DisplayRangeLock.Hours;
                     aDisplay.OptionBits.WallClock_NTPTimeZone = 0;
                     aDisplay.OptionBits.WallClock_UseDST = 0;
                     await HAL.SetOptions_ActiveDisplays(aDisplay.OptionBits.bytevalue);

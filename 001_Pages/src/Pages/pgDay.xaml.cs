@@ -32,8 +32,7 @@ namespace D6500.Pages
         {
             Display MD = HAL.MasterDisplay;
             await HAL.Master_LoadSettings(Display.MessagePriority.Standard);
-            var productMode = HAL.DetermineProductMode ();
-            if (productMode != Enumerations.ProductMode.day)
+            if (HAL.DetermineProductMode () != Enumerations.ProductMode.day)
             {
                 if (await Config.DisplayAlertMainPage_Task ("Alerts", "Change mode to Day Counter?", "Yes", "No")) {
                     await HAL.SetTimerStatus_ActiveDisplays (Display.TmrView.T1, Display.TmrMode.Timer);

@@ -590,7 +590,7 @@ namespace D6500.Pages
                 {
                     // Update the progress bar.
                     Device.BeginInvokeOnMainThread(() =>
-                        pb_ProgressBar1.Progress = (double) fde.Percent
+                        pb_ProgressBar1.Progress = fde.Percent
                     );
 
                     break;
@@ -598,7 +598,7 @@ namespace D6500.Pages
                 case FindDisplayTypes.TCP:
                     // update the second progress bar
                     Device.BeginInvokeOnMainThread(() =>
-                            pb_ProgressBar2.Progress = (double) fde.Percent
+                            pb_ProgressBar2.Progress = fde.Percent
                     );
                     break;
                 case FindDisplayTypes.Display:

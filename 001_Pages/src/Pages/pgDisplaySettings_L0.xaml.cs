@@ -86,8 +86,7 @@ namespace D6500.Pages
 
 			    if (!await Config.DisplayAlertMainPage_Task("Alerts", "Do you want to set all displays to " + (objSwitch.IsToggled ? "Active" : "Inactive") + "?", "Yes", "No")) { return; }
 
-			    var _displayList = App.Me.TH.GetAllDisplays();
-			    foreach (Display yDisplay in _displayList)
+			    foreach (Display yDisplay in App.Me.TH.GetAllDisplays())
 			    {
 				    await App.Me.TH.AddorUpdateDisplay(yDisplay, IsActive: objSwitch.IsToggled);
 			    }
@@ -256,8 +255,7 @@ namespace D6500.Pages
             }
             try
             {
-                bool results = await Disp.SetDeviceName(NewValue);
-                if (results == false)
+                if (!await Disp.SetDeviceName(NewValue))
                 {
                     throw new Exception("Failed to set display name");
                 }
@@ -279,8 +277,7 @@ namespace D6500.Pages
             {
                 try
                 {
-                    var results2 = await Disp.SaveSettingsWiFi();
-                    if (results2 == false)
+                    if (!await Disp.SaveSettingsWiFi())
                     {
                         Config.ShowToast("Failed to save changes on display", false);
                         return;

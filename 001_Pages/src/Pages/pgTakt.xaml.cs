@@ -117,8 +117,7 @@ namespace D6500.Pages
             // Change to Mode TAKT COUNT if not already so
             if (MD.TimerStatus.Mode != Display.TmrMode.TaktCount)
             {
-                bool rslt = await Config.DisplayAlertMainPage_Task("Alerts", "Change mode to TAKT Timer?", "Yes", "No");
-                if (rslt == true)
+                if (await Config.DisplayAlertMainPage_Task("Alerts", "Change mode to TAKT Timer?", "Yes", "No"))
                 {
                     MD.OptionBits.Timer_TimeFmt = Display.TimeFormat.Time;
                     await HAL.SetOptions_ActiveDisplays(MD.OptionBits.bytevalue);

@@ -105,8 +105,7 @@ public partial class pgTimer : ContentPage
         await HAL.Master_LoadSettings(Display.MessagePriority.Standard);
         if (HAL.DetermineProductMode() != Valmezo.Enumeration.Enumerations.ProductMode.timer)
         {
-            var result = await Valmezo.Helpers.Config.DisplayAlertMainPage_Task("Alerts", "Change mode to Timer?", "Yes", "No");
-            if (result)
+            if (await Valmezo.Helpers.Config.DisplayAlertMainPage_Task("Alerts", "Change mode to Timer?", "Yes", "No"))
             {
                 await HAL.SetTimerStatus_ActiveDisplays(MD.TimerStatus.ViewTmr, Display.TmrMode.Timer);
                 MD.OptionBits.Timer_TimeFmt = Display.TimeFormat.Time;
@@ -232,7 +231,6 @@ public partial class pgTimer : ContentPage
 
     private async void ViewTimer1_OnClicked(object sender, EventArgs e)
     {
-        Display MD = HAL.MasterDisplay;
         await HAL.SetTimerStatus_ActiveDisplays(Display.TmrView.T1, Display.TmrMode.Timer);
 
         // speed up poll
@@ -240,7 +238,6 @@ public partial class pgTimer : ContentPage
     }
     private async void ViewTimer2_OnClicked(object sender, EventArgs e)
     {
-        Display MD = HAL.MasterDisplay;
         await HAL.SetTimerStatus_ActiveDisplays(Display.TmrView.T2, Display.TmrMode.Timer);
 
         // speed up poll

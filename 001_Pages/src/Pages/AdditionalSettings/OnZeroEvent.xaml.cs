@@ -68,7 +68,7 @@ namespace D6500.Pages
             if (id < 0)
                 return;
 
-            _TargetDisplay.OptionBits.Timer_OnZero_Chime = (byte)id;
+            _TargetDisplay.OptionBits.Timer_OnZero_Chime = id;
             _TargetDisplay.UpdateDisplayedOptions();
             await SetOptions();
         }
@@ -83,7 +83,7 @@ namespace D6500.Pages
             if (s is null)
                 return;
 
-            _TargetDisplay.OptionBits.Timer_OnZero_Flash = s.IsToggled ? (byte)1 : (byte)0;
+            _TargetDisplay.OptionBits.Timer_OnZero_Flash = s.IsToggled ? 1 : 0;
             _TargetDisplay.UpdateDisplayedOptions();
             await SetOptions();
 
@@ -99,7 +99,7 @@ namespace D6500.Pages
             if (s is null)
                 return;
 
-            _TargetDisplay.OptionBits.Timer_OnZero_Reset = s.IsToggled ? (byte)1 : (byte)0;
+            _TargetDisplay.OptionBits.Timer_OnZero_Reset = s.IsToggled ? 1 : 0;
             _TargetDisplay.UpdateDisplayedOptions();
             await SetOptions();
 
@@ -115,8 +115,8 @@ namespace D6500.Pages
             if (s is null)
                 return;
 
-            _TargetDisplay.OptionBits.Timer_OnZero_Reset = s.IsToggled ? (byte)1 : (byte)0;
-            _TargetDisplay.OptionBits.Timer_OnZero_Start = s.IsToggled ? (byte)1 : (byte)0;
+            _TargetDisplay.OptionBits.Timer_OnZero_Reset = s.IsToggled ? 1 : 0;
+            _TargetDisplay.OptionBits.Timer_OnZero_Start = s.IsToggled ? 1 : 0;
             _TargetDisplay.UpdateDisplayedOptions();
             await SetOptions();
 
@@ -132,7 +132,7 @@ namespace D6500.Pages
             if (s is null)
                 return;
 
-            _TargetDisplay.OptionBits.Timer_OnZero_StartNT = s.IsToggled ? (byte)1 : (byte)0;
+            _TargetDisplay.OptionBits.Timer_OnZero_StartNT = s.IsToggled ? 1 : 0;
             _TargetDisplay.UpdateDisplayedOptions();
             await SetOptions();
 
@@ -148,7 +148,7 @@ namespace D6500.Pages
             if (s is null)
                 return;
 
-            _TargetDisplay.OptionBits.Timer_OnZero_CountUp = s.IsToggled ? (byte)1 : (byte)0;
+            _TargetDisplay.OptionBits.Timer_OnZero_CountUp = s.IsToggled ? 1 : 0;
             _TargetDisplay.UpdateDisplayedOptions();
             await SetOptions();
 

@@ -1067,12 +1067,12 @@ namespace Valmezo.Models
             this._queMessageSemaphore = new SemaphoreSlim(1, 1);
             this.TimerList = new List<TimerObj>();
             this.TimerStatus = new TMRSTAT();
-            for (var i = 0 ; i < 2 ; i++)
+            for (var i = 0 ; i < MAX_TIMERS ; i++)
             {
                 this.TimerList.Add(new TimerObj());    
             }
 
-            for (var i = 0 ; i < 6 ; i++)
+            for (var i = 0 ; i < MAX_CHIMES ; i++)
             {
                 this.ChimeTimeList.Add(TimeSpan.Zero);
             }
@@ -1264,8 +1264,7 @@ namespace Valmezo.Models
                             {
                                 var rawreply = await this._mysocket.TCPcommand(mw.CmdName, mw.MsgBytes, this._IP, mw.Tries);
 
-                                var ReplyByteList = Display.CmdUnwrap(mw.CmdName, rawreply);
-                                mw.ReplyBytes = ReplyByteList;
+                                mw.ReplyBytes = Display.CmdUnwrap(mw.CmdName, rawreply);
                                 mw.State = MessageState.Completed;
                             }
                             catch (Exception)
@@ -1431,9 +1430,7 @@ namespace Valmezo.Models
                 CmdLength = 3;
             }
 
-            var replyBytes = GenFunc.ByteArray_SubBytes(ReplyBody, CmdLength, 0);
-            
-            return replyBytes;
+            return GenFunc.ByteArray_SubBytes(ReplyBody, CmdLength, 0);
         }
 
         #endregion
@@ -1558,9 +1555,7 @@ namespace Valmezo.Models
                 return false;
             }
                 
-            var sec = n1;
-            var h = (short)0;
-            this.RealTimeClockTime = this.Convert_MFTM_to_TimeSpan(in sec, in h);
+            this.RealTimeClockTime = this.Convert_MFTM_to_TimeSpan(n1, 0);
             this.UpdateClockTimeText();
             return true;
         }
@@ -2581,8 +2576,7 @@ namespace Valmezo.Models
 
         public static Display GetDefaultDisplay()
         {
-            var d = new Display {Active = true, Firmware = 0, ID = -1, IP = "192.168.1.2", MAC = "01:02:03:04:05:06", Name = "DEMO", Pin = "1234", ProdModel = "D6500", SSID = "YourWiFiNetwork"};
-            return d;
+            return new Display {Active = true, Firmware = 0, ID = -1, IP = "192.168.1.2", MAC = "01:02:03:04:05:06", Name = "DEMO", Pin = "1234", ProdModel = "D6500", SSID = "YourWiFiNetwork"};
         }
 
         public bool IsTargetDisp()
@@ -2627,8 +2621,7 @@ namespace Valmezo.Models
 
         public void UpdateT1ArrowDirection()
         {
-            bool countdir = this.TimerList[0].RunFlags.IsCountUp == 1;
-            this.IsT1CountUp = countdir;
+            this.IsT1CountUp = this.TimerList[0].RunFlags.IsCountUp == 1;
         }
 
         public void UpdateT1ReloadTimeText()
@@ -2654,8 +2647,7 @@ namespace Valmezo.Models
 
         public void UpdateT2ArrowDirection()
         {
-            bool countdir = this.TimerList[1].RunFlags.IsCountUp == 1;
-            this.IsT2CountUp = countdir;
+            this.IsT2CountUp = this.TimerList[1].RunFlags.IsCountUp == 1;
         }
 
         public void UpdateT2ReloadTimeText()
@@ -3110,16 +3102,16 @@ namespace Valmezo.Models
                 {
                     switch (value)
                     {
-                        case 2:
-                        case 3:
-                        case 4:
-                        case 6:
+                        case (int)DisplaySize.TwoDigit:
+                        case (int)DisplaySize.ThreeDigit:
+                        case (int)DisplaySize.FourDigit:
+                        case (int)DisplaySize.SixDigit:
                             this.ival[11] &= ~7;
                             this.ival[11] |= value & 7;
                             return;
                     }
 
-                    this.ival[11] = 6;
+                    this.ival[11] = (int)DisplaySize.SixDigit;
                 }
             }
 
