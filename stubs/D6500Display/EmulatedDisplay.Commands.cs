@@ -46,7 +46,7 @@ namespace D6500Display
         byte _status, _bright, _scd, _raster;
         long _last = Stopwatch.GetTimestamp(), _clockAnchor = Stopwatch.GetTimestamp(), _scanUntil;
         TimeSpan _clockBase = DateTime.Now - new DateTime(1970, 1, 1);
-        string _name, _ssid, _pwd, _bssid, _nett, _dhcpIp, _mask, _gate4, _connSsid, _connBssid;
+        string _name, _ssid, _pwd, _bssid, _nett, _ipAddress, _mask, _gateway, _connSsid, _connBssid;
         bool _dhcp;
 
         T Read<T>(Func<T> f) { lock (_gate) { Advance(); return f(); } }
@@ -66,9 +66,9 @@ namespace D6500Display
         public int SecurityMode => Read(() => _secm);
         public string NetworkType => Read(() => _nett);
         public bool Dhcp => Read(() => _dhcp);
-        public string IpAddress => Read(() => _dhcpIp);
+        public string IpAddress => Read(() => _ipAddress);
         public string NetMask => Read(() => _mask);
-        public string Gateway => Read(() => _gate4);
+        public string Gateway => Read(() => _gateway);
         public string Mac { get; }
         public string ModuleVersion => "23.1.9";
         /// <summary>The network the module joined at the last *W_CON_ / *M_RST_ ("" when the configured SSID is not seen).</summary>
@@ -128,9 +128,9 @@ namespace D6500Display
             _secm = 0;
             _nett = "0";
             _dhcp = true;
-            _dhcpIp = Address;
+            _ipAddress = Address;
             _mask = "255.255.255.0";
-            _gate4 = $"{b[0]}.{b[1]}.{b[2]}.1";
+            _gateway = $"{b[0]}.{b[1]}.{b[2]}.1";
             _name = _factoryName;
             _pin = _newPin = _factoryPin;
         }
@@ -340,9 +340,9 @@ namespace D6500Display
                 case "?M_DID_": return T(_name);
                 case "?M_PIN_": return T(_newPin.ToString("D4", CultureInfo.InvariantCulture));
                 case "?I_DHCP": return T(_dhcp ? "1" : "0");
-                case "?I_IPAD": return T(_dhcpIp);
+                case "?I_IPAD": return T(_ipAddress);
                 case "?I_NETM": return T(_mask);
-                case "?I_GATE": return T(_gate4);
+                case "?I_GATE": return T(_gateway);
                 case "?I_SECM": return T(_secm.ToString(CultureInfo.InvariantCulture));
                 case "?I_NETT": return T(_nett);
                 case "?I_MAC_": return T("MAC: " + Mac);
@@ -376,9 +376,9 @@ namespace D6500Display
                         _dhcp = v.EndsWith("1");
                         return OK;
                     }
-                case "*I_IPAD": _dhcpIp = Ip(a); return OK;
+                case "*I_IPAD": _ipAddress = Ip(a); return OK;
                 case "*I_NETM": _mask = Ip(a); return OK;
-                case "*I_GATE": _gate4 = Ip(a); return OK;
+                case "*I_GATE": _gateway = Ip(a); return OK;
                 case "*I_SECM": _secm = Int(Str(a, 2)); return OK;
                 case "*I_NETT": _nett = Str(a, 8); return OK;
                 case "*W_CON_":

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace D6500.Tests
 {
-    // Jobs 15 (App settings) and 16 (About, Contact Us); addresses 127.0.71.x
+    // App settings, and About with Contact Us; addresses 127.0.71.x and 127.0.72.x
     public class AppSettingsTests
     {
         [Fact]

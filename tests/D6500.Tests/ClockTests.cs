@@ -4,7 +4,7 @@ using Xunit;
 
 namespace D6500.Tests
 {
-    // Jobs 8 (Clock tab) and 9 (clock, chime, chime-time and view settings); addresses 127.0.43.x and 127.0.44.x
+    // The Clock tab and the clock, chime, chime-time and view settings; addresses 127.0.43.x and 127.0.44.x
     public class ClockTests
     {
         // the display's clock (seconds since 1970, local) is within a few seconds of the time of day t

@@ -2,7 +2,7 @@ using Xunit;
 
 namespace D6500.Tests
 {
-    // Jobs 2 (add by IP), 3 (scan) and 4 (pick); the phone on 127.0.22-24.1, displays on 127.0.23.x and 127.0.24.x
+    // Adding a display by IP, scanning, and picking a display; the phone on 127.0.22-24.1, displays on 127.0.23.x and 127.0.24.x
     public class DisplayListTests
     {
         [Fact]

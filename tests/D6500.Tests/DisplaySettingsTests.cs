@@ -7,7 +7,7 @@ using Xunit;
 
 namespace D6500.Tests
 {
-    // Jobs 5 (display settings: settings0, settings1), 6 (display info) and 7 (Wi-Fi setup: wifi, wifiscan);
+    // Display settings (settings0, settings1), display info and Wi-Fi setup (wifi, wifiscan);
     // the phone on 127.0.80-82.1 and 127.0.84.1, displays on 127.0.80-84.x
     public class DisplaySettingsTests
     {

@@ -10,7 +10,7 @@ using static Valmezo.Models.Display;
 
 namespace D6500.Tests
 {
-    // The rules the jobs rest on: the reply framing, the option and status bit packing, the displays table
+    // The rules the app's features rest on: the reply framing, the option and status bit packing, the displays table
     public class RulesTests
     {
         static byte[] Reply(string cmd, params byte[] payload)

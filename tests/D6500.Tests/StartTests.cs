@@ -4,7 +4,7 @@ using Xunit;
 
 namespace D6500.Tests
 {
-    // Jobs 1 (Start), 14 (Status and polling) and 17 (Leave); addresses 127.0.21.x
+    // Start, status and polling, and leaving the app; addresses 127.0.21.x
     public class StartTests
     {
         [Fact]

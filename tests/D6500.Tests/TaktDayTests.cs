@@ -8,7 +8,7 @@ using Xunit;
 
 namespace D6500.Tests
 {
-    // Jobs 12 (Takt) and 13 (Day counter); addresses 127.0.63.x, 127.0.64.x and 127.0.65.x
+    // The Takt and Day counter tabs; addresses 127.0.63.x, 127.0.64.x and 127.0.65.x
     public class TaktDayTests
     {
         static void Until(Func<bool> done, int seconds = 60)

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace D6500.Tests
 {
-    // Jobs 10 (Timer tab) and 11 (timer, on-zero and button settings); addresses 127.0.51.x and 127.0.52.x
+    // The Timer tab and the timer, on-zero and button settings; addresses 127.0.51.x and 127.0.52.x
     public class TimerTests
     {
         static string Shows(string tapped, string text) => $@"\({tapped}\)\n *(Label ""RELOAD TIME""\n *)?Label ""{Regex.Escape(text)}""";
